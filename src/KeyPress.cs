@@ -558,3 +558,104 @@ internal class ActivityView : Control {
 }
 
 }
+namespace KeyPress
+{
+    interface IConfigFileOps
+    {
+        string RootDirectory { get; }
+        FileAttributes? GetAttributes(string path);
+        Stream OpenRead(string path);
+        Stream CreateNew(string path);
+        void Flush(Stream stream);
+        void Replace(string temporary, string primary, string backup);
+        void Move(string temporary, string primary);
+        void Delete(string temporary);
+        void CreateDirectory(string path);
+    }
+
+    interface IEditorServices
+    {
+        Rectangle WorkingArea { get; }
+        string ChooseProgram(IWin32Window owner);
+        void ShowError(IWin32Window owner, string genericMessage);
+    }
+
+    enum Gesture { None, Tap, Hold, DoubleTap }
+
+    struct GestureEvent
+    {
+        public int KeyId;
+        public Gesture Gesture;
+        public long FiredAtMs;
+    }
+
+}
+namespace KeyPress
+{
+    struct RawEvent
+    {
+        public int Tick;
+        public int Vk;
+        public int Scan;
+        public bool Ext;
+        public bool Down;
+        public IntPtr Device;
+        public long TimestampMs;
+        public long Sequence;
+        public long Generation;
+        public bool IsRepeat;
+        public bool IsQuarantined;
+    }
+
+    struct KeyEvent
+    {
+        public int Scan;
+        public int Vk;
+        public bool Ext;
+        public bool Down;
+        public IntPtr Device;
+        public long TimestampMs;
+        public long Sequence;
+        public long Generation;
+        public bool IsRepeat;
+        public bool IsQuarantined;
+    }
+
+    interface IKeyboardInputSource : IDisposable
+    {
+        event Action<RawEvent> OnRawKey;
+        event Action<long> OnWatermark;
+        event Action OnDevicesChanged;
+        event Action<string> OnFault;
+        long ClockMs { get; }
+        long Generation { get; }
+        System.Collections.Generic.IList<RawEvent> GetHeldKeys(IntPtr device);
+        void ReRegister();
+        void Poll();
+    }
+
+    interface IKeyboardInventory
+    {
+        System.Collections.Generic.List<KeyboardDevice> List();
+        string LastIssue { get; }
+    }
+
+    interface IActionPlatform
+    {
+        ActionTarget CaptureTarget();
+        bool IsCurrentTarget(ActionTarget target);
+        uint SendInputs(Native.INPUT[] inputs);
+        ActionRequestResult OpenApplication(string path);
+        ActionRequestResult OpenWebsite(string url);
+        long ClockMs { get; }
+    }
+
+    enum GestureKind { Tap, Hold, DoubleTap }
+    enum CapturePhase { Waiting, Holding, WaitingRelease, Ready, Cancelled, TimedOut }
+    enum CapturePurpose { AddKey, DetectDevice }
+    enum ConfigLoadState { Missing, Loaded, RecoveryAvailable, Failed }
+    enum ActionOutcome { Completed, Partial, Failed, Cancelled, Skipped }
+    enum ApplicationForm { Unsupported, Executable, Shortcut, SystemAlias, AppPackage }
+    enum ThemeMode { Light, Dark }
+    enum ToolbarIcon { None, Refresh, Save }
+}
