@@ -1175,7 +1175,7 @@ namespace KeyPress
             else Cursor = Cursors.Hand;
         }
 
-        private BuilderChip FirstOpenMods()
+        internal BuilderChip FirstOpenMods()
         {
             for (int i = 0; i < _chips.Count; i++)
             {

@@ -392,6 +392,17 @@ namespace KeyPress {
             return sb.ToString();
         }
 
+        /// <summary>
+        /// Wait length of the sequence's latest wait step, as the chip's –/+ buttons left it, or
+        /// WaitMs when the sequence has no wait.
+        /// </summary>
+        public int NextWaitMs()
+        {
+            for (int i = Raw.Count - 1; i >= 0; i--)
+                if (Raw[i].Kind == "wait") return Raw[i].Ms;
+            return WaitMs;
+        }
+
         public bool HasValidSteps()
         {
             List<BuilderChip> ch = Chips();

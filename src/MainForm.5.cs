@@ -315,7 +315,7 @@ namespace KeyPress
                     C(head + "sim-visible", delegate { return true; });
                     C(head + "input-enabled", delegate { return ip.Enabled == (aa != 0); });
                     C(head + "sim-enabled-sample", delegate { return ip.Enabled == (aa != 0); });
-                    C(head + "action", delegate { return Combo(_config, g) == UiActionKeys[aa]; });
+                    C(head + "action", delegate { return Combo(_config, g) == UiActionNames[aa]; });
                     C(head + "chips-match-action", delegate {
                         string sig = bb.ChipSignature();
                         // Only send-keys with the "ctrl+a" sample yields chips. Every other action

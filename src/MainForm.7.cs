@@ -324,7 +324,7 @@ namespace KeyPress
             model.AddMod("shift", "Shift");
             chips.TestRefresh();
             // Two modifiers with no key leave the step open, which End on a chip must close.
-            C("ui.interact.chips.end.open", () => model.HasOpenStep());
+            C("ui.interact.chips.end.open", () => chips.FirstOpenMods() != null);
             chips.TestClickEnd(0);
             model.AddKey("esc", "Esc");
             C("ui.interact.chips.end.sealed", () => builder.TestModel.BuilderString() == "ctrl; esc");
@@ -397,7 +397,7 @@ namespace KeyPress
             EventHandler onProduced = (s, ea) => produced++;
             builder.ValueProduced += onProduced;
             builder.TestSetClicked();
-            C("ui.interact.chips.set.value", () => builder.TypedValue == "ctrl+a");
+            C("ui.interact.chips.set.value", () => builder.TypedText == "ctrl+a");
             C("ui.interact.chips.set.raises", () => produced == 1);
             model.Clear();
             model.AddMod("ctrl", "Ctrl");
@@ -406,7 +406,7 @@ namespace KeyPress
             builder.TypedText = "keep";
             produced = 0;
             builder.TestSetClicked();
-            C("ui.interact.chips.set.invalid-keeps", () => builder.TypedValue == "keep");
+            C("ui.interact.chips.set.invalid-keeps", () => builder.TypedText == "keep");
             C("ui.interact.chips.set.invalid-no-raise", () => produced == 0);
             C("ui.interact.chips.set.count", () => builder.TypedText == "keep");
             builder.ValueProduced -= onProduced;
@@ -530,11 +530,11 @@ namespace KeyPress
             b.SimulateInput();
             // 16000 ms is only a timeout. The busy-reset check below fails if the run did not
             // finish in time.
-            PumpUntil(() => !b.TestSimulateBusy, 16000);
+            PumpUntil(() => !b.TestBusy, 16000);
             C("ui.interact.sim.typed.done", () => b.TestStatus.IndexOf("done", StringComparison.Ordinal) >= 0);
             C("ui.interact.sim.typed.done-once",
                 () => b.TestLastToast != null && b.TestLastToast.IndexOf("simulated: done", StringComparison.Ordinal) >= 0);
-            C("ui.interact.sim.typed.busy-reset", () => !b.TestSimulateBusy);
+            C("ui.interact.sim.typed.busy-reset", () => !b.TestBusy);
             // The typed path logs "Tap:" lines and the wait step as "Type: 300"; three entries for
             // three steps.
             C("ui.interact.sim.typed.step1", () => TestSim.Snapshot().IndexOf("Tap: win+a", StringComparison.Ordinal) >= 0);
@@ -553,14 +553,14 @@ namespace KeyPress
             // This runs the chips model rather than the typed text; its log lines use "Press:" and
             // "Wait: ... ms".
             b.TestSimulateRequested();
-            PumpUntil(() => !b.TestSimulateBusy, 16000);
+            PumpUntil(() => !b.TestBusy, 16000);
             C("ui.interact.sim.chips.done", () => b.TestStatus.IndexOf("done", StringComparison.Ordinal) >= 0);
             C("ui.interact.sim.chips.done-once",
                 () => b.TestLastToast != null && b.TestLastToast.IndexOf("simulated: done", StringComparison.Ordinal) >= 0);
             C("ui.interact.sim.chips.step1", () => TestSim.Snapshot().IndexOf("Press: ctrl+a", StringComparison.Ordinal) >= 0);
             C("ui.interact.sim.chips.wait", () => TestSim.Snapshot().IndexOf("Wait: 100 ms", StringComparison.Ordinal) >= 0);
             C("ui.interact.sim.chips.step3", () => TestSim.Snapshot().IndexOf("Press: Enter", StringComparison.Ordinal) >= 0);
-            C("ui.interact.sim.chips.busy-reset", () => !b.TestSimulateBusy);
+            C("ui.interact.sim.chips.busy-reset", () => !b.TestBusy);
 
             // Each deck gesture on a key completes exactly once and leaves no keys pressed.
             KeyboardDeck deck = b.Deck;
@@ -596,7 +596,7 @@ namespace KeyPress
             C("ui.interact.sim.empty.disabled", () => !b.TestSimulateEnabled);
             b.TestClearLog();
             b.SimulateInput();
-            C("ui.interact.sim.empty.noop-busy", () => !b.TestSimulateBusy);
+            C("ui.interact.sim.empty.noop-busy", () => !b.TestBusy);
             C("ui.interact.sim.empty.noop-log", () => TestSim.CountSnapshot() == 0);
             b.SetAction("openapp");
             b.TypedText = "";
@@ -623,7 +623,7 @@ namespace KeyPress
             b.TestCaptureLog = true;
             b.TestClearLog();
             b.SimulateInput();
-            PumpUntil(() => !b.TestSimulateBusy, 9000);
+            PumpUntil(() => !b.TestBusy, 9000);
             C("ui.interact.sim." + action + ".expand", () => expands > 0);
             C("ui.interact.sim." + action + ".open",
                 () => b.TestLastAction != null && b.TestLastAction.Type == action);

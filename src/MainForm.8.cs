@@ -308,7 +308,7 @@ namespace KeyPress
             _holdBuilder.SetOpen(true);
             ClientSize = new Size(898, 656);
             LayoutControls(); Pump();
-            SendKeysDeck deck = _holdBuilder.Deck;
+            KeyboardDeck deck = _holdBuilder.Deck;
             deck.HandStart();
             Pump();
             int done = 0;

@@ -9,6 +9,211 @@ using ToolStripItemAlignment = System.Windows.Forms.ToolStripItemAlignment;
 
 namespace KeyPress {
     internal partial class MainForm : Form {
+        // ---------------- Constants -----------------
+        // Height of the dark title band of every card; a collapsed card is just this band.
+        private const int CardTitleHeight = 40;
+        // Cap on one recording; the timeout message says "20 s".
+        private const int RecordLimitMs = 20000;
+        private const int VK_ESCAPE = 0x1B;
+        private const int VK_LWIN = 0x5B;
+        private const int VK_RWIN = 0x5C;
+        private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
+
+        // ---------------- Native calls -----------------
+        // Both calls exist only on Windows. Elsewhere no key is reported down and the query
+        // fails, so OsReducedMotion keeps the animations on.
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetAsyncKeyState")]
+        private static extern short NativeGetAsyncKeyState(int vKey);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SystemParametersInfo", SetLastError = true)]
+        private static extern bool NativeSystemParametersInfo(uint uiAction, uint uiParam, out int pvParam, uint fWinIni);
+
+        private static short GetAsyncKeyState(int vKey) {
+            return Platform.IsWindows ? NativeGetAsyncKeyState(vKey) : (short)0;
+        }
+
+        private static bool SystemParametersInfo(uint uiAction, uint uiParam, out int pvParam, uint fWinIni) {
+            pvParam = 0;
+            return Platform.IsWindows && NativeSystemParametersInfo(uiAction, uiParam, out pvParam, fWinIni);
+        }
+
+        // ---------------- Controls (created in BuildUi) -----------------
+        private Toast _toast;
+        private TopBarPanel _topbar;
+        private StatusDot _led;
+        private Label _devName, _devSub, _themeLab;
+        private ThemeToggleButton _themeToggle;
+        private Panel _topDiv;
+        private ToolbarButton _btnSave, _btnRefresh;
+        private SidebarPanel _sidebar;
+        private FlatScrollPanel _main;
+        private CardPanel _generalCard, _activityCard, _gestCard, _kbCard;
+        private ChevronButton _generalToggle, _activityToggle;
+        private DividedRowPanel _detectRow, _kbRow, _holdTile, _dblTile, _mappingRow, _startWinRow, _activityFoot;
+        private DividedRowPanel _gestRow1, _gestRow2, _gestRow3;
+        private FlatButton _btnDetect, _kbPlus, _btnClear, _addKeyBtn, _removeBtn;
+        private FlatButton _tapBrowse, _holdBrowse, _dblBrowse;
+        private DropdownBox _devices, _tapDropdown, _holdDropdown, _dblDropdown;
+        private RingGlyph _holdRing;
+        private DoubleDotGlyph _dblGlyph;
+        private StepperField _holdStepper, _dblStepper;
+        private Label _holdLabel, _holdCaption, _dblLabel, _dblCaption;
+        private SegmentedControl _mappingSeg, _startWinSeg;
+        private Label _mappingLabel, _startWinLabel;
+        private ActivityView _activityView;
+        private Label _hKeys, _hint;
+        private KeysGridView _keysView;
+        private BigKeycap _bigKey;
+        private Label _detailTitle, _detailSub, _testHint, _hGestures, _kbTarget;
+        private GestureGlyph _g1Glyph, _g2Glyph, _g3Glyph;
+        private Label _g1Label, _g2Label, _g3Label;
+        private FramedInput _tapInput, _holdInput, _dblInput;
+        private SendKeysBuilder _tapBuilder, _holdBuilder, _dblBuilder;
+        private KeycapButton _tapRecord, _holdRecord, _dblRecord;
+        private FlatScrollBar _mainScroll, _sideScroll;
+        private NotifyIcon _tray;
+        private ToolStripMenuItem _darkModeItem;
+
+        // ---------------- Timers -----------------
+        // BuildUi creates the live-test, gesture-save and record timers; the constructor the
+        // poll timers; the recovery timers are created when first needed.
+        private Timer _liveTestTimer, _gestureSaveTimer, _recordTimer;
+        private Timer _pollTimer, _devicePollTimer;
+        private Timer _faultTimer, _observerFaultTimer, _watchdogTimer, _resumeTimer;
+
+        // ---------------- Services -----------------
+        private RawInputListener _raw;
+        private ActionDispatcher _dispatcher;
+        private GestureEngine _engine;
+        private BlockHook _hook;
+        private IEditorServices _editor;
+        private System.Threading.EventWaitHandle _activateEvent;
+        private System.Threading.Thread _activateThread;
+        private UiCheckContext _uiCtx;
+
+        // ---------------- State -----------------
+        // -1: no recording. Any other value is the row being recorded.
+        private int _recordingRow = -1;
+        private int _swallowUntilTick;
+        private Gesture _selectedGesture = Gesture.Tap;
+        // Both cards are built expanded.
+        private bool _generalExpanded = true;
+        private bool _activityExpanded = true;
+        private int _gestExtra;
+        private bool _scrollSync, _inLayout;
+        private bool _dark, _reallyExit, _hideTipShown;
+        private bool _loadingUi, _updatingGestureUi, _gestureSavePending, _configSaveWarned;
+        private KeyMapping _pendingGestureMapping;
+        private int _livePressStartTick, _lastReleaseTick;
+        private bool _liveHeldFired;
+        private List<KeyboardDevice> _deviceList, _deviceListSeen;
+        private bool _engineStarted;
+        private bool _pollFaultLogged;
+        private int _pollFaultTick, _lastRawFaultLogTick;
+        private int _observerRecoveryAttempts, _transientRecoveryAttempts;
+        private bool _recoveringObserver, _recovering, _systemEventsHooked;
+        // Self-test only.
+        private readonly List<SendKeysBuilder> _interactBuilders = new List<SendKeysBuilder>();
+        private int _deckKeyAddedCount;
+        private string _deckLastAdded;
+
+        // ---------------- Construction -----------------
+        public MainForm() {
+            // The theme comes first: BuildUi reads _dark and the palette while it creates the
+            // controls, and ends with ApplyTheme.
+            _dark = LoadDarkPreference();
+            Palette.SetDark(_dark);
+
+            // Every bound in BuildUi is in pixels at an 898x656 client area; 720x560 is the
+            // smallest size the layout is made for.
+            Text = "KeyPress";
+            AutoScaleMode = AutoScaleMode.None;
+            ClientSize = new Size(898, 656);
+            MinimumSize = SizeFromClientSize(new Size(720, 560));
+
+            _config = Config.Load();
+            BuildUi();
+            Icon = _tray.Icon;
+            // A recovered, failed or read-only load is told in the activity log.
+            if (_config.LoadMessage != null) LogLine(_config.LoadMessage);
+            NormalizeStoredLaunchValues();
+            LoadConfigIntoUi();
+            // A double-click on a key opens the full key editor.
+            _keysView.DoubleClick += (s, e) => EditSelectedKey();
+
+            // The input source, the action runner and the engine share one platform. The engine
+            // must be created on this thread, which is the only one allowed to start it.
+            _editor = new WindowsEditorServices();
+            try {
+                IActionPlatform platform = Platform.CreateActionPlatform();
+                _raw = new RawInputListener();
+                _raw.OnFault += OnRawFault;
+                _raw.OnDevicesChanged += OnDevicesChanged;
+                RawInputListener.DiagLog += OnHookDiag;
+                BlockHook.DiagLog += OnHookDiag;
+                ActionRunner.StatusEvent += OnActionStatus;
+                _hook = new BlockHook(_raw, () => _config);
+                _dispatcher = new ActionDispatcher(platform);
+                _engine = new GestureEngine(_raw, _dispatcher, platform, new KeyboardInventory(), OnGestureFired);
+                _engine.Faulted += OnEngineFaulted;
+                _engine.StateChanged += OnEngineStateChanged;
+            } catch (Exception ex) {
+                // Without an engine the window still edits the settings; mapping stays off.
+                _engine = null;
+                LogLine("Input unavailable: " + ex.Message);
+            }
+
+            RefreshDevices(true);
+            // The first device poll compares against this list instead of rescanning at once.
+            _deviceListSeen = _deviceList;
+            if (_config.Enabled) {
+                TryStartEngine();
+                if (!_engineStarted) StartWatchdog();
+            }
+            UpdateEnableUi();
+
+            // Polling delivers the queued input and moves the input clock, which is what fires
+            // holds and ends double-tap windows.
+            _pollTimer = new Timer { Interval = 10 };
+            _pollTimer.Tick += (s, e) => PollRawInput();
+            _pollTimer.Start();
+            _devicePollTimer = new Timer { Interval = 2000 };
+            _devicePollTimer.Tick += (s, e) => PollDeviceList();
+            _devicePollTimer.Start();
+
+            HookSystemEvents();
+            // The activation listener posts to the window, so it starts once the handle exists.
+            HandleCreated += (s, e) => { if (_activateThread == null) StartActivateListener(); };
+        }
+
+        // Opens the key editor on the selected key and stores what it returns. A failed save
+        // puts the old mapping back.
+        private void EditSelectedKey() {
+            KeyMapping sel = _keysView.SelectedMapping;
+            if (sel == null) return;
+            FlushGestureSave();
+            using (KeyEditForm f = new KeyEditForm(sel, false, _config.HoldMs, _config.DoubleTapMs, _editor)) {
+                if (f.ShowDialog(this) != DialogResult.OK || f.Result == null) return;
+                int i = _config.Mappings.IndexOf(sel);
+                if (i < 0) return;
+                _config.Mappings[i] = f.Result;
+                if (!SaveConfig("edit-key")) {
+                    _config.Mappings[i] = sel;
+                    RebuildKeysView();
+                    LogLine(sel.KeyName + " not changed (save failed)");
+                    return;
+                }
+                RebuildKeysView();
+                RestartEngine();
+                LogLine(sel.KeyName + " edited");
+            }
+        }
+
+        // The action type that gesture g's dropdown shows (self-test).
+        private string Combo(Config config, Gesture g) {
+            return TypeForIndex(GestureDropdown(g).SelectedIndex);
+        }
+
         // ---------------- UI construction -----------------
         private void BuildUi() {
             SuspendLayout();

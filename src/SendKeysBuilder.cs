@@ -152,6 +152,9 @@ namespace KeyPress
                 KeyAddedEventArgs ka = e as KeyAddedEventArgs;
                 if (ka != null)
                     ShowToast("Added \"" + _deck.LabelOf(ka.Id) + "\" → " + BuilderDrag.Category(ka.Id), 1400);
+                // A new key can wrap the deck's Added zone onto another row, so the deck may now
+                // want more height.
+                UpdateLayout();
             };
             _deck.WaitValueChanged += delegate
             {
@@ -193,7 +196,7 @@ namespace KeyPress
         /// <summary>
         /// Test hooks. They read or drive the same private state and handlers the UI uses.
         /// </summary>
-        internal readonly List<string> TestLog = new List<string>();
+        internal readonly List<string> TestLog = TestSim.Lines;
         internal bool TestBusy { get { return _busy; } }
         internal int TestValueProducedCount { get { return _valueProducedCount; } }
         internal string TestLastToast { get { return _lastToast; } }
@@ -202,6 +205,12 @@ namespace KeyPress
         internal void TestClearLog() { TestLog.Clear(); }
         internal void TestSimulateRequested() { OnDropSimulate(); }
         internal void TestSetClicked() { OnSetRequested(); }
+        internal bool TestSetEnabled { get { return _chips != null && _chips.TestSetEnabled; } }
+        internal bool TestSimulateEnabled { get { return _chips != null && _chips.TestSimEnabled; } }
+        /// <summary>"idle" until a simulation runs, "running" during it, "done" after it.</summary>
+        internal string TestStatus { get { return _status; } }
+        /// <summary>The action the last SimulateInput ran, or null.</summary>
+        internal ActionDef TestLastAction { get { return _lastAction; } }
 
         /// <summary>
         /// Starting at int.MinValue means the first NotifyLayoutChanged call always differs and
@@ -305,15 +314,51 @@ namespace KeyPress
             }
         }
 
+        /// <summary>
+        /// Signature of the steps the typed sequence makes, for comparing step lists: per combo a
+        /// "C&lt;modifier count&gt;:&lt;modifiers joined by +&gt;|" item and a "V&lt;virtual key&gt;:&lt;key&gt;|"
+        /// item, per wait a "W&lt;ms&gt;|" item; "ctrl+a" gives "C1:ctrl|V65:a|". Empty unless the
+        /// action is send keys and the typed sequence is valid.
+        /// </summary>
+        public string ChipSignature()
+        {
+            if (_action != "sendkeys") return "";
+            SendKeysParseResult r = SendKeysParser.Parse(_typedText);
+            if (!r.Valid) return "";
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            System.Globalization.CultureInfo inv = System.Globalization.CultureInfo.InvariantCulture;
+            for (int i = 0; i < r.Steps.Count; i++)
+            {
+                SendKeysStep st = r.Steps[i];
+                if (st.Kind == SendKeysStepKind.Wait)
+                {
+                    sb.Append('W').Append(st.WaitMs.ToString(inv)).Append('|');
+                    continue;
+                }
+                ushort vk;
+                bool ext;
+                SendKeysParser.TryResolve(st.Key, out vk, out ext);
+                sb.Append('C').Append(st.Modifiers.Count.ToString(inv)).Append(':')
+                  .Append(string.Join("+", st.Modifiers.ToArray())).Append('|');
+                sb.Append('V').Append(vk.ToString(inv)).Append(':').Append(st.Key).Append('|');
+            }
+            return sb.ToString();
+        }
+
         public void SimulateInput()
         {
             // _busy is cleared only by the completion callbacks, so a second request during a run
             // is ignored.
             if (_busy) return;
-            if (_action == "sendkeys") { SimulateTyped(); return; }
+            if (_action == "sendkeys")
+            {
+                if (SimulateTyped()) _lastAction = new ActionDef(_action, _typedText);
+                return;
+            }
 
             string label = ActionLabel();
             if (label == null) return;
+            _lastAction = new ActionDef(_action, _typedText ?? "");
             SetOpen(true);
             RaiseRequestExpand();
             ShowToast("Simulating " + label + "...", 1400);
@@ -338,14 +383,14 @@ namespace KeyPress
                 return;
             }
 
-            _busy = true;
+            _busy = true; _status = "running";
             _deck.HandStart();
             _deck.AnimateGestureKey(hk, _gesture, delegate
             {
                 _deck.HandStop();
                 Log("Done");
                 ShowToast("Done: " + label, 1400);
-                _busy = false;
+                _busy = false; _status = "done";
             });
         }
 
@@ -373,7 +418,7 @@ namespace KeyPress
 
         private void BeginDelayed(int ms, string label)
         {
-            _busy = true; _pendingLabel = label;
+            _busy = true; _status = "running"; _pendingLabel = label;
             // A Windows Forms Timer rejects intervals below 1, so zero or negative delays are
             // clamped.
             _delayTimer.Interval = ms < 1 ? 1 : ms; _delayTimer.Start();
@@ -381,7 +426,7 @@ namespace KeyPress
         private void OnDelayTick()
         {
             // Stop first so the delay finishes exactly once.
-            _delayTimer.Stop(); Log("Done"); ShowToast("Done: " + _pendingLabel, 1400); _pendingLabel = null; _busy = false;
+            _delayTimer.Stop(); Log("Done"); ShowToast("Done: " + _pendingLabel, 1400); _pendingLabel = null; _busy = false; _status = "done";
         }
 
         private void OnSetRequested()
@@ -406,6 +451,8 @@ namespace KeyPress
         }
         private int _valueProducedCount;
         private string _lastToast;
+        private string _status = "idle";
+        private ActionDef _lastAction;
 
         private void OnDropSimulate()
         {
@@ -439,7 +486,7 @@ namespace KeyPress
                 if (c.Codes == null) continue;
                 for (int k = 0; k < c.Codes.Count; k++)
                 {
-                    if (!string.IsNullOrEmpty(c.Codes[k])) ids.Add(c.Codes[k]);
+                    if (!string.IsNullOrEmpty(c.Codes[k])) ids.Add(DeckIdForCode(c.Codes[k]));
                 }
             }
             // A single "wait" id marks the wait key as used, however many wait chips exist.
@@ -478,14 +525,14 @@ namespace KeyPress
 
             // The chain below runs one step per animation callback, and only the last step clears
             // _busy and stops the hand.
-            _busy = true; _deck.HandStart();
+            _busy = true; _status = "running"; _deck.HandStart();
             SimChipStep(chips, 0);
         }
 
         private void SimChipStep(List<BuilderChip> chips, int i)
         {
             // Past the last chip, the run ends and the panel accepts new requests.
-            if (i >= chips.Count) { _deck.HandStop(); Log("Done"); _busy = false; return; }
+            if (i >= chips.Count) { _deck.HandStop(); Log("Done"); _busy = false; _status = "done"; return; }
             BuilderChip c = chips[i];
             _chips.SetActiveChip(i);
             if (c.Type == "wait")
@@ -499,24 +546,25 @@ namespace KeyPress
             }
 
             Log("Send keys: " + ComboLabel(c.Tokens));
-            string[] codes = CodesArray(c.Codes);
-            _deck.AnimateCodes(codes, delegate { _chips.SetActiveChip(-1); SimChipStep(chips, i + 1); });
+            string[] ids = DeckIdsArray(c.Codes);
+            _deck.AnimateCodes(ids, delegate { _chips.SetActiveChip(-1); SimChipStep(chips, i + 1); });
         }
 
-        private void SimulateTyped()
+        private bool SimulateTyped()
         {
             SendKeysParseResult r = SendKeysParser.Parse(_typedText);
-            if (!r.Valid || r.Empty || r.Steps == null || r.Steps.Count == 0) return;
+            if (!r.Valid || r.Empty || r.Steps == null || r.Steps.Count == 0) return false;
 
-            _busy = true; _deck.HandStart();
+            _busy = true; _status = "running"; _deck.HandStart();
             SimStep(r.Steps, 0);
+            return true;
         }
 
         private void SimStep(List<SendKeysStep> steps, int i)
         {
             if (i >= steps.Count)
             {
-                _deck.HandStop(); Log("Done"); _busy = false; return;
+                _deck.HandStop(); Log("Done"); _busy = false; _status = "done"; return;
             }
             SendKeysStep st = steps[i];
             if (st.Kind == SendKeysStepKind.Wait)
@@ -564,11 +612,11 @@ namespace KeyPress
             return sb.ToString();
         }
 
-        private static string[] CodesArray(List<string> codes)
+        private static string[] DeckIdsArray(List<string> codes)
         {
             if (codes == null) return new string[0];
             string[] outp = new string[codes.Count];
-            for (int i = 0; i < codes.Count; i++) outp[i] = codes[i];
+            for (int i = 0; i < codes.Count; i++) outp[i] = DeckIdForCode(codes[i]);
             return outp;
         }
 
@@ -584,6 +632,7 @@ namespace KeyPress
                 case "semicolon": return ";";
                 case "comma": return ",";
                 case "equals": return "=";
+                case "plus": return "=";
                 case "minus": return "-";
                 case "period": return ".";
                 case "slash": return "/";
@@ -628,7 +677,8 @@ namespace KeyPress
 
             // Vertical order: note, 8 px gap, padding, KEYBOARD heading, 7 px gap, deck, padding,
             // PARSED STEPS heading, 7 px gap, chips, bottom padding. Hosted mode skips the note
-            // and both headings. Keyboard-only mode skips everything after the deck.
+            // and both headings. Keyboard-only mode skips the note and the KEYBOARD heading too,
+            // and everything after the deck.
             int y = BodyPadTop;
             if (!_kbOnly && !Hosted)
             {
