@@ -804,7 +804,7 @@ namespace KeyPress
             if (_noticeUntil != 0 && Environment.TickCount - _noticeUntil >= 0)
             {
                 _noticeUntil = 0;
-                if (!_captureOn) _overlayVisible = false;
+                if (!_captureOn) { _overlayVisible = false; Invalidate(); }
             }
             AdvanceAnimation();
             if (_steps != null || _handVisible || _overlayVisible) Invalidate();

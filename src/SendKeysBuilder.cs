@@ -206,7 +206,9 @@ namespace KeyPress
         internal void TestSimulateRequested() { OnDropSimulate(); }
         internal void TestSetClicked() { OnSetRequested(); }
         internal bool TestSetEnabled { get { return _chips != null && _chips.TestSetEnabled; } }
-        internal bool TestSimulateEnabled { get { return _chips != null && _chips.TestSimEnabled; } }
+        /// <summary>The chips' Simulate button; with the keyboard alone (no chips shown) the value
+        /// box's Simulate, which follows CanSimulateInput.</summary>
+        internal bool TestSimulateEnabled { get { return _kbOnly ? CanSimulateInput : (_chips != null && _chips.TestSimEnabled); } }
         /// <summary>"idle" until a simulation runs, "running" during it, "done" after it.</summary>
         internal string TestStatus { get { return _status; } }
         /// <summary>The action the last SimulateInput ran, or null.</summary>
@@ -282,6 +284,7 @@ namespace KeyPress
 
         public void ApplyThemeColors()
         {
+            if (_body != null) _body.BackColor = Hosted ? Palette.CardBg : Palette.WindowBg;
             if (_chips != null) _chips.ApplyThemeColors();
             Invalidate();
         }

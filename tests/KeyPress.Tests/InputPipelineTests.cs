@@ -88,11 +88,20 @@ namespace KeyPress.Tests
             string[] lines = new string[0];
             while (DateTime.UtcNow < deadline)
             {
-                lines = File.ReadAllLines(_actionsFile);
+                lines = ReadActions();
                 if (lines.Length >= count) break;
                 Thread.Sleep(10);
             }
             return lines;
+        }
+
+        // Reads while the dispatcher may be writing: Mono refuses a write to a file this process
+        // holds open without write sharing (File.ReadAllLines), and the action then fails.
+        private string[] ReadActions()
+        {
+            using (FileStream stream = new FileStream(_actionsFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (StreamReader reader = new StreamReader(stream))
+                return reader.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         [Fact]
@@ -137,7 +146,7 @@ namespace KeyPress.Tests
             Keys("down ext 0x3B", "up ext 0x3B");
             Assert.Equal(new[] { "app notepad.exe" }, Actions(1));
             Thread.Sleep(100);
-            Assert.Single(File.ReadAllLines(_actionsFile));
+            Assert.Single(ReadActions());
             Assert.Equal(new[] { "gesture-tap" }, _gestures);
         }
 
@@ -192,7 +201,7 @@ namespace KeyPress.Tests
             StartEngine();
             Keys("up ext 0x3B");
             Thread.Sleep(100);
-            Assert.Empty(File.ReadAllLines(_actionsFile));
+            Assert.Empty(ReadActions());
             Keys("down ext 0x3B", "up ext 0x3B");
             Assert.Equal(new[] { "app notepad.exe" }, Actions(1));
         }

@@ -58,7 +58,14 @@ namespace KeyPress.Tests
 
         private string Log() { return File.Exists(AppPaths.LogFile) ? File.ReadAllText(AppPaths.LogFile) : ""; }
 
-        private string Actions() { return File.Exists(_actions) ? File.ReadAllText(_actions) : ""; }
+        // Read with write sharing: Mono refuses the dispatcher's write to a file this process holds
+        // open without it (File.ReadAllText), and the action then fails.
+        private string Actions()
+        {
+            if (!File.Exists(_actions)) return "";
+            using (FileStream stream = new FileStream(_actions, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (StreamReader reader = new StreamReader(stream)) return reader.ReadToEnd();
+        }
 
         // ---- driving the window ----
 
