@@ -5,205 +5,26 @@ using System.Windows.Forms;
 
 namespace KeyPress
 {
-    // DoubleDotGlyph is RingGlyph's sibling in the "Double-tap window" tile: a keycap that is
-    // pressed twice, the two taps shown as a filled and an outlined dot, and the double-tap window
-    // as a bar between two guides. It is draggable to adjust the window (drag right = longer,
-    // drag left = shorter). On hover or value change it animates the two taps, then the bar
-    // settles on the current window as a fraction of the maximum.
-    internal class DoubleDotGlyph : Control
+    // DoubleDotGlyph is the RingGlyph of the "Double-tap window" tile: a keycap that is pressed
+    // twice, the two taps shown as a filled and an outlined dot, and the double-tap window as a bar
+    // between two guides. Dragging, the hover loop and the value clamp are RingGlyph's; this
+    // class sets the range and cycle length and paints its own picture, the bar settling on the
+    // current window as a fraction of the maximum.
+    internal class DoubleDotGlyph : RingGlyph
     {
         // The double-tap stepper's range ends at 1000 ms, so the bar is full at 1000.
         private const int MaxValue = 1000;
 
-        private int _value = 350;           // ms
-
-        private bool _isDragging = false;
-        private int _dragStartX = 0;
-        private int _dragStartVal = 0;
-
-        // ---- Animation ----
-        private const int AnimDurationMs = 4200;
-        private readonly Timer _animTimer;
-        private bool _animating = false;
-        private int _animStart = 0;
-        private float _animProgress = 0f;
-        private bool _loopHover = false;
-
-        public bool AnimateEnabled { get; set; }
-
-        public event EventHandler<int> ScrubChanged;
-
-        public int Value
-        {
-            get { return _value; }
-            set
-            {
-                int clamped = Math.Max(0, Math.Min(MaxValue, value));
-                if (_value != clamped)
-                {
-                    _value = clamped;
-                    // As with RingGlyph, every real change replays the full cycle.
-                    if (AnimateEnabled)
-                        StartAnim();
-                    else
-                        Invalidate();
-                }
-            }
-        }
+        protected override int AnimDurationMs { get { return 4200; } }
 
         public DoubleDotGlyph()
         {
-            SetStyle(
-                ControlStyles.UserPaint |
-                ControlStyles.ResizeRedraw |
-                ControlStyles.SupportsTransparentBackColor |
-                ControlStyles.AllPaintingInWmPaint |
-                ControlStyles.OptimizedDoubleBuffer, true
-            );
-
-            this.Size = new Size(56, 56);
-            this.Cursor = Cursors.SizeWE;
-
-            AnimateEnabled = true;
-            _animTimer = new Timer();
-            _animTimer.Interval = 15;
-            _animTimer.Tick += delegate { OnAnimTick(); };
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && _animTimer != null)
-            {
-                _animTimer.Stop();
-                _animTimer.Dispose();
-            }
-            base.Dispose(disposing);
-        }
-
-        private void StartAnim()
-        {
-            _animating = true;
-            _animProgress = 0f;
-            // Progress comes from elapsed TickCount, so a slow timer does not stretch the cycle.
-            _animStart = Environment.TickCount;
-            _animTimer.Stop();
-            _animTimer.Start();
-            Invalidate();
-        }
-
-        private void OnAnimTick()
-        {
-            if (_loopHover)
-            {
-                // The pointer is polled every tick, so the loop also ends when the control is
-                // hidden or the pointer has already left.
-                Point p = PointToClient(Cursor.Position);
-                if (!Visible || !ClientRectangle.Contains(p))
-                {
-                    _loopHover = false;
-                }
-            }
-
-            int elapsed = Environment.TickCount - _animStart;
-            float t = elapsed / (float)AnimDurationMs;
-            if (t < 0f) t = 0f;
-            if (t > 1f) t = 1f;
-
-            _animProgress = t;
-
-            if (t >= 1f)
-            {
-                // While still hovered the cycle restarts from zero.
-                if (_loopHover && AnimateEnabled && Visible)
-                {
-                    _animStart = Environment.TickCount;
-                    _animProgress = 0f;
-                    _animating = true;
-                    Invalidate();
-                    return;
-                }
-                _animating = false;
-                _animTimer.Stop();
-            }
-            Invalidate();
-        }
-
-        private float RestFraction()
-        {
-            // For example 350 / 1000 = 0.35 of the span between the guides.
-            return (float)_value / (float)MaxValue;
-        }
-
-        // ---- Interactions ----
-
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            if (AnimateEnabled)
-            {
-                _loopHover = true;
-                StartAnim();
-            }
-            else
-            {
-                Invalidate();
-            }
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            // Only ends the loop; the running cycle plays out.
-            _loopHover = false;
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            base.OnMouseDown(e);
-            if (e.Button == MouseButtons.Left)
-            {
-                _isDragging = true;
-                _dragStartX = e.X;
-                _dragStartVal = _value;
-                this.Capture = true;
-            }
-        }
-
-        protected override void OnMouseMove(MouseEventArgs e)
-        {
-            base.OnMouseMove(e);
-            if (_isDragging)
-            {
-                // 12 ms per pixel from the press point, as on the hold ring.
-                int newVal = _dragStartVal + (e.X - _dragStartX) * 12;
-
-                // The subscriber receives the raw, unclamped value and applies it itself.
-                if (ScrubChanged != null)
-                    ScrubChanged(this, newVal);
-                else
-                    Value = newVal;
-            }
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            base.OnMouseUp(e);
-            if (_isDragging)
-            {
-                _isDragging = false;
-                this.Capture = false;
-            }
+            Maximum = MaxValue;
+            // Set directly: the Value setter would start the animation.
+            _value = 350;           // ms
         }
 
         // ---- Paint ----
-
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            using (var bgBrush = new SolidBrush(Palette.CardBg))
-            {
-                e.Graphics.FillRectangle(bgBrush, ClientRectangle);
-            }
-        }
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -317,25 +138,6 @@ namespace KeyPress
             }
 
             g.Restore(baseState);
-        }
-
-        // ====================================================================
-        //  TEST FIXTURE ACCESSORS
-        // ====================================================================
-
-        internal bool TestAnimating { get { return _animating; } }
-        internal int TestAnimDurationMs { get { return AnimDurationMs; } }
-
-        internal void TestTriggerHover()
-        {
-            // Plays a single cycle: the hover loop is left off.
-            if (AnimateEnabled) StartAnim();
-            else Invalidate();
-        }
-
-        internal void TestStopHover()
-        {
-            _loopHover = false;
         }
     }
 }

@@ -125,6 +125,11 @@ namespace KeyPress
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
         protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
 
+        // For subclasses that paint their own face (KeycapButton).
+        protected bool IsHover { get { return _hover; } }
+        protected bool IsPressed { get { return _pressed; } }
+        protected Font LabelFont { get { return _isSmall ? _smallFont : _font; } }
+
         private Color BackdropColor()
         {
             if (!_backdrop.IsEmpty) return _backdrop;
@@ -199,7 +204,7 @@ namespace KeyPress
 
         /// <summary>
         /// The button is drawn flat: a fill and a 1 px border, with no blurred drop shadow under
-        /// it.
+        /// it. A KeycapButton's depth is its solid base edge, again with no drop shadow.
         /// </summary>
         internal bool TestSoftShadow { get { return false; } }
     }

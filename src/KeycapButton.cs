@@ -5,38 +5,18 @@ using System.Windows.Forms;
 
 namespace KeyPress
 {
-    // Push button drawn as a keycap (DrawUtil.DrawKeycap): key-coloured face, ink outline and a
+    // FlatButton drawn as a keycap (DrawUtil.DrawKeycap): key-coloured face, ink outline and a
     // thick base edge that goes away while pressed. ShowDot adds a record dot before the label, and
     // IsRecording makes that dot pulse. Inactive only changes the look: the button stays Enabled
     // and Click still fires.
-    internal class KeycapButton : Control
+    internal class KeycapButton : FlatButton
     {
         private const int PulseMs = 1000;
 
-        private bool _isSmall;
-        private bool _isAccent;
         private bool _showDot;
         private bool _isRecording;
-        private bool _inactive;
-        private Color _backdrop = Color.Empty;   // empty = the parent's colour
-        private bool _hover;
-        private bool _pressed;
-        private Font _font;
-        private Font _smallFont;
         private Timer _pulseTimer;
         private int _pulseStart;
-
-        public bool IsSmall
-        {
-            get { return _isSmall; }
-            set { if (_isSmall != value) { _isSmall = value; Invalidate(); } }
-        }
-
-        public bool IsAccent
-        {
-            get { return _isAccent; }
-            set { if (_isAccent != value) { _isAccent = value; Invalidate(); } }
-        }
 
         public bool ShowDot
         {
@@ -74,34 +54,8 @@ namespace KeyPress
             }
         }
 
-        /// <summary>
-        /// The colour painted outside the rounded corners. Color.Empty follows the parent's
-        /// BackColor, falling back to the card colour without a parent.
-        /// </summary>
-        public Color Backdrop
-        {
-            get { return _backdrop; }
-            set { _backdrop = value; Invalidate(); }
-        }
-
-        public bool Inactive
-        {
-            get { return _inactive; }
-            set { if (_inactive != value) { _inactive = value; Invalidate(); } }
-        }
-
         public KeycapButton()
         {
-            SetStyle(ControlStyles.UserPaint
-                | ControlStyles.ResizeRedraw
-                | ControlStyles.Selectable
-                | ControlStyles.SupportsTransparentBackColor
-                | ControlStyles.AllPaintingInWmPaint
-                | ControlStyles.OptimizedDoubleBuffer, true);
-            _font = new Font("Segoe UI", 13f, FontStyle.Regular, GraphicsUnit.Pixel);
-            _smallFont = new Font("Segoe UI", 12f, FontStyle.Regular, GraphicsUnit.Pixel);
-            Cursor = Cursors.Hand;
-            TabStop = true;
             Size = new Size(76, 32);
         }
 
@@ -110,67 +64,8 @@ namespace KeyPress
             if (disposing)
             {
                 if (_pulseTimer != null) { _pulseTimer.Stop(); _pulseTimer.Dispose(); _pulseTimer = null; }
-                if (_font != null) { _font.Dispose(); _font = null; }
-                if (_smallFont != null) { _smallFont.Dispose(); _smallFont = null; }
             }
             base.Dispose(disposing);
-        }
-
-        protected override void OnTextChanged(EventArgs e)
-        {
-            base.OnTextChanged(e);
-            Invalidate();
-        }
-
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            base.OnEnabledChanged(e);
-            if (!Enabled) { _hover = false; _pressed = false; }
-            Invalidate();
-        }
-
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            _hover = true;
-            Invalidate();
-            base.OnMouseEnter(e);
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-            base.OnMouseLeave(e);
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            if (e.Button == MouseButtons.Left && Enabled)
-            {
-                _pressed = true;
-                Invalidate();
-            }
-            base.OnMouseDown(e);
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            if (_pressed)
-            {
-                _pressed = false;
-                Invalidate();
-            }
-            base.OnMouseUp(e);
-        }
-
-        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
-        protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
-
-        private Color BackdropColor()
-        {
-            if (!_backdrop.IsEmpty) return _backdrop;
-            return Parent != null ? Parent.BackColor : Palette.CardBg;
         }
 
         private static Color Fade(Color c)
@@ -179,39 +74,31 @@ namespace KeyPress
             return Color.FromArgb(102 * c.A / 255, c.R, c.G, c.B);
         }
 
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            using (SolidBrush b = new SolidBrush(BackdropColor()))
-            {
-                e.Graphics.FillRectangle(b, ClientRectangle);
-            }
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            int radius = _isSmall ? 4 : 5;
+            int radius = IsSmall ? 4 : 5;
             if (Width <= 2 || Height <= 2) return;
             Rectangle cap = new Rectangle(0, 0, Width, Height);
 
-            Color faceFill = _isAccent ? Palette.Accent : Palette.Key;
+            Color faceFill = IsAccent ? Palette.Accent : Palette.Key;
             Color ink = Palette.Ink;
-            Color fg = _isAccent ? Palette.OnAccent : Palette.Text;
+            Color fg = IsAccent ? Palette.OnAccent : Palette.Text;
             Color dot = Palette.Err;
-            if (_inactive || !Enabled)
+            if (Inactive || !Enabled)
             {
                 faceFill = Fade(faceFill);
                 ink = Fade(ink);
                 fg = Fade(fg);
                 dot = Fade(dot);
             }
-            bool live = Enabled && !_inactive;
-            DrawUtil.DrawKeycap(g, cap, faceFill, ink, Palette.Text, live && _pressed, live && _hover, radius);
+            bool live = Enabled && !Inactive;
+            DrawUtil.DrawKeycap(g, cap, faceFill, ink, Palette.Text, live && IsPressed, live && IsHover, radius);
             // The label area stops above the thick base edge, and sinks with a pressed cap.
-            Rectangle face = new Rectangle(0, _pressed ? 1 : 0, Width - 1, Height - 3);
+            Rectangle face = new Rectangle(0, IsPressed ? 1 : 0, Width - 1, Height - 3);
 
-            Font font = _isSmall ? _smallFont : _font;
+            Font font = LabelFont;
             TextFormatFlags flags = TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix
                 | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
             string text = Text ?? "";
@@ -248,20 +135,11 @@ namespace KeyPress
             {
                 Rectangle ring = new Rectangle(face.X + 2, face.Y + 2, face.Width - 4, face.Height - 4);
                 using (GraphicsPath rp = DrawUtil.RoundRect(ring, 2))
-                using (Pen p = new Pen(_isAccent ? Palette.OnAccent : Palette.Accent, 2f))
+                using (Pen p = new Pen(IsAccent ? Palette.OnAccent : Palette.Accent, 2f))
                 {
                     g.DrawPath(p, rp);
                 }
             }
         }
-
-        // ---- test fixtures -----------------------------------------------
-
-        internal bool TestInactive { get { return _inactive; } }
-
-        /// <summary>
-        /// The keycap's depth is its solid base edge; no blurred drop shadow is drawn under it.
-        /// </summary>
-        internal bool TestSoftShadow { get { return false; } }
     }
 }

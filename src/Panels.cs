@@ -122,8 +122,7 @@ namespace KeyPress
         protected override void OnPaintBackground(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            Color outside = Parent != null ? Parent.BackColor : Palette.WindowBg;
-            using (SolidBrush b = new SolidBrush(outside)) g.FillRectangle(b, ClientRectangle);
+            DrawUtil.FillParentBack(this, g);
 
             Rectangle r = new Rectangle(0, 0, Width - 1, Height - 1);
             if (r.Width <= 0 || r.Height <= 0) return;

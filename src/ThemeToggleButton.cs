@@ -156,29 +156,11 @@ namespace KeyPress
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
         protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
 
-        protected override bool IsInputKey(Keys keyData)
-        {
-            if (keyData == Keys.Space || keyData == Keys.Return) return true;
-            return base.IsInputKey(keyData);
-        }
-
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            if (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)
-            {
-                Flip();
-                e.Handled = true;
-                return;
-            }
-            base.OnKeyDown(e);
-        }
-
         // ---- painting ----
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
-            Color bg = Parent != null ? Parent.BackColor : Palette.WindowBg;
-            using (SolidBrush b = new SolidBrush(bg)) e.Graphics.FillRectangle(b, ClientRectangle);
+            DrawUtil.FillParentBack(this, e.Graphics);
         }
 
         protected override void OnPaint(PaintEventArgs e)

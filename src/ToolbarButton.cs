@@ -132,8 +132,7 @@ namespace KeyPress
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
-            Color bg = Parent != null ? Parent.BackColor : Palette.WindowBg;
-            using (SolidBrush b = new SolidBrush(bg)) e.Graphics.FillRectangle(b, ClientRectangle);
+            DrawUtil.FillParentBack(this, e.Graphics);
         }
 
         protected override void OnPaint(PaintEventArgs e)

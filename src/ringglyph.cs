@@ -12,7 +12,7 @@ namespace KeyPress
     // fills, then settles on the current Hold as a fraction of the configured maximum.
     internal class RingGlyph : Control
     {
-        private int _value = 2000;          // ms
+        protected int _value = 2000;        // ms
         private int _maximum = 2000;        // ms (configured max)
         private Color _ringColor = Color.Empty; // empty = use Palette.Hold
 
@@ -21,12 +21,12 @@ namespace KeyPress
         private int _dragStartVal = 0;
 
         // ---- Animation ----
-        private const int AnimDurationMs = 3200;
+        protected virtual int AnimDurationMs { get { return 3200; } }
         private readonly Timer _animTimer;
-        private bool _animating = false;
+        protected bool _animating = false;
         private int _animStart = 0;
         private int _animTicks = 0;
-        private float _animProgress = 0f;
+        protected float _animProgress = 0f;
         private bool _loopHover = false;
 
         public bool AnimateEnabled { get; set; }
@@ -174,7 +174,7 @@ namespace KeyPress
             Invalidate();
         }
 
-        private float RestFraction()
+        protected float RestFraction()
         {
             if (_maximum <= 0) return 0f;
             // The fraction of the maximum the ring settles on, e.g. 1500 / 2000 = 0.75, a 270

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace KeyPress.Tests
@@ -351,6 +352,111 @@ namespace KeyPress.Tests
                 Assert.Equal(lines, Actions().Length);
             });
             Assert.False(Config.Load().Enabled);
+        }
+
+        [Fact]
+        public void TheThemeFollowsThePillTheTrayAndF11()
+        {
+            // The choice is kept in the registry, outside the settings folder: put it back after.
+            object saved;
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\KeyPress")) saved = k != null ? k.GetValue("DarkMode") : null;
+            try
+            {
+                WithWindow(form =>
+                {
+                    bool dark = Palette.IsDark;
+                    Mouse(Find<Control>(form, "theme_toggle"), "OnMouseDown", 10);
+                    Assert.Equal(!dark, Palette.IsDark);
+                    ToolStripMenuItem item = (ToolStripMenuItem)TrayItem(form, "Dark mode");
+                    Assert.Equal(!dark, item.Checked);
+                    item.PerformClick();
+                    Assert.Equal(dark, Palette.IsDark);
+                    Message m = new Message();
+                    object[] args = { m, Keys.F11 };
+                    Assert.True((bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args));
+                    Assert.Equal(!dark, Palette.IsDark);
+                });
+            }
+            finally
+            {
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\KeyPress"))
+                {
+                    if (saved != null) k.SetValue("DarkMode", saved, RegistryValueKind.DWord);
+                    else k.DeleteValue("DarkMode", false);
+                }
+            }
+        }
+
+        [Fact]
+        public void StartWithWindowsIsSaved()
+        {
+            WithWindow(form => Find<SegmentedControl>(form, "startwin_seg").SelectedIndex = 1);
+            Assert.True(Config.Load().StartWithWindows);
+        }
+
+        [Fact]
+        public void ClearEmptiesTheActivityLog()
+        {
+            WithWindow(form =>
+            {
+                ActivityView view = Find<ActivityView>(form, "activity_view");
+                Func<int> count = () => ((System.Collections.ICollection)typeof(ActivityView).GetField("_messages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(view)).Count;
+                view.AddLog("something");
+                Click(Find<Control>(form, "btn_clear"));
+                Assert.Equal(0, count());
+            });
+        }
+
+        [Fact]
+        public void RecordTakesTheNextComboIntoTheSendKeysRow()
+        {
+            Write("config.json", Settings(500, false, AKey));
+            WithWindow(form =>
+            {
+                Find<KeysGridView>(form, "keys_scroll").SelectedIndex = 0;
+                Find<DropdownBox>(form, "g1_dropdown").SelectedIndex = 4;
+                form.TestClickRecord();
+                Assert.True(form.TestRecording);
+                Raise(form, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.K));
+                Assert.False(form.TestRecording);
+                Assert.Equal("ctrl+k", Find<FramedInput>(form, "g1_input").Text);
+            });
+        }
+
+        [Fact]
+        public void SimulatePlaysTheRowsSequenceWithoutSendingInput()
+        {
+            Write("config.json", Settings(500, false, AKey));
+            WithWindow(form =>
+            {
+                Find<KeysGridView>(form, "keys_scroll").SelectedIndex = 0;
+                Find<DropdownBox>(form, "g1_dropdown").SelectedIndex = 4;
+                FramedInput input = Find<FramedInput>(form, "g1_input");
+                input.Text = "ctrl+a";
+                Click(input.TestSimButton);
+                Assert.True(PumpUntil(() => Log().Contains("Done"), 8000), Log());
+            });
+            Assert.Contains("Ctrl+A", Log());
+            Assert.Equal("", Actions());
+        }
+
+        [Fact]
+        public void TheBigKeycapTimesAHoldAndADoubleTap()
+        {
+            Write("config.json", Settings(500, false, AKey));
+            WithWindow(form =>
+            {
+                Find<KeysGridView>(form, "keys_scroll").SelectedIndex = 0;
+                Control key = Find<Control>(form, "bigkey");
+                Mouse(key, "OnMouseDown", 10); PumpFor(650); Mouse(key, "OnMouseUp", 10);
+                PumpFor(100);
+                Mouse(key, "OnMouseDown", 10); PumpFor(30); Mouse(key, "OnMouseUp", 10);
+                PumpFor(60);
+                Mouse(key, "OnMouseDown", 10); PumpFor(30); Mouse(key, "OnMouseUp", 10);
+                PumpFor(100);
+            });
+            Assert.Contains("Held ", Log());
+            Assert.Contains("Gap ", Log());
         }
 
         [Fact]
