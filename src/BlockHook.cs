@@ -7,14 +7,14 @@ namespace KeyPress {
 /// <summary>
 /// A WH_KEYBOARD_LL hook, on its own thread, that keeps the selected keyboard's mapped keys away
 /// from other programs. The hook is not told which keyboard a key came from, so each call for a
-/// mapped key is matched with the raw input packet of the same key and direction, which names the
-/// device; the call waits a short while for that packet. Injected input (the program's own
-/// SendInput) always passes. Installs nothing where the program does not run on Windows: the
-/// stand-in keyboard's keys reach no other program.
+/// mapped key is matched with the raw input packet of the same key, direction and message time,
+/// which names the device. Windows makes that packet only after the hook has returned, so a key
+/// whose packet is not there yet passes rather than holding all keyboard input up; keeping such
+/// keys back needs a WH_KEYBOARD hook in a native DLL. Injected input (the program's own SendInput)
+/// always passes. Installs nothing where the program does not run on Windows: the stand-in
+/// keyboard's keys reach no other program.
 /// </summary>
 internal sealed class BlockHook : IDisposable {
-    /// <summary>How long one hook call waits for the raw packet of its key.</summary>
-    private const int RawWaitMs = 50;
     /// <summary>Raw packets older than this are no longer matched with a hook call.</summary>
     private const int RecordLifetimeMs = 250;
     private const int MaxRecords = 64;
@@ -37,8 +37,6 @@ internal sealed class BlockHook : IDisposable {
     private bool _enabled;
     private bool _disposed;
     private int _snapshotTick;
-    private int _timeoutLogTick;
-    private bool _timeoutLogged;
     private Thread _thread;
     private uint _threadId;
     private IntPtr _hook;
@@ -69,7 +67,6 @@ internal sealed class BlockHook : IDisposable {
         lock (_gate) {
             if (_disposed) return;
             _disposed = true;
-            Monitor.PulseAll(_gate);
         }
         if (_thread == null) return;
         try { _source.OnRawKey -= OnRawKey; } catch { }
@@ -117,28 +114,17 @@ internal sealed class BlockHook : IDisposable {
         if (scan < 1 || scan > 127) return false;
         int id = KeyUtil.MakeId(scan, (key.flags & Native.LLKHF_EXTENDED) != 0);
         bool down = (key.flags & Native.LLKHF_UP) == 0;
+        int time = unchecked((int)key.time);
         lock (_gate) {
-            if (!_enabled || !_mapped.Contains(id)) return false;
-            int started = Environment.TickCount;
-            while (!_disposed) {
-                PruneLocked();
-                for (int index = 0; index < _records.Count; index++) {
-                    RawRecord record = _records[index];
-                    if (record.KeyId != id || record.Down != down) continue;
-                    _records.RemoveAt(index);
-                    return record.Selected;
-                }
-                int left = RawWaitMs - unchecked(Environment.TickCount - started);
-                if (left <= 0) break;
-                Monitor.Wait(_gate, left);
+            if (_disposed || !_enabled || !_mapped.Contains(id)) return false;
+            PruneLocked();
+            for (int index = 0; index < _records.Count; index++) {
+                RawRecord record = _records[index];
+                if (record.KeyId != id || record.Down != down || record.Time != time) continue;
+                _records.RemoveAt(index);
+                return record.Selected;
             }
-            // At most one note every 30 seconds.
-            int now = Environment.TickCount;
-            if (_timeoutLogged && unchecked(now - _timeoutLogTick) < 30000) return false;
-            _timeoutLogged = true;
-            _timeoutLogTick = now;
         }
-        RaiseDiag("keyboard hook: no raw input for a mapped key within " + RawWaitMs + " ms, key passed");
         return false;
     }
 
@@ -150,9 +136,8 @@ internal sealed class BlockHook : IDisposable {
         lock (_gate) {
             bool selected = _enabled && _mapped.Contains(id) && path != null
                 && string.Equals(path, _devicePath, StringComparison.OrdinalIgnoreCase);
-            _records.Add(new RawRecord { KeyId = id, Down = value.Down, Selected = selected, Tick = Environment.TickCount });
+            _records.Add(new RawRecord { KeyId = id, Down = value.Down, Selected = selected, Time = value.Tick, Tick = Environment.TickCount });
             PruneLocked();
-            Monitor.PulseAll(_gate);
         }
     }
 
@@ -221,6 +206,7 @@ internal sealed class BlockHook : IDisposable {
         public int KeyId;
         public bool Down;
         public bool Selected;
+        public int Time;
         public int Tick;
     }
 }

@@ -97,8 +97,7 @@ namespace KeyPress
         private const int DefaultHoldMs = 500;
         private const int DefaultDoubleTapMs = 350;
 
-        // The file this config was loaded from; null means the default location, resolved when
-        // saving.
+        // The file this config was loaded from, and where Save writes it.
         private IConfigFileOps _ops;
         private string _primary;
         private string _backup;
@@ -242,12 +241,6 @@ namespace KeyPress
             IConfigFileOps ops = _ops;
             string primary = _primary;
             string backup = _backup;
-            if (ops == null)
-            {
-                ops = new ConfigFileOps(AppPaths.Folder);
-                primary = AppPaths.ConfigFile;
-                backup = AppPaths.BackupFile;
-            }
 
             byte[] bytes = new UTF8Encoding(false).GetBytes(Serialize());
             ops.CreateDirectory(ops.RootDirectory);
@@ -277,7 +270,7 @@ namespace KeyPress
         }
 
         /// <summary>
-        /// Copies the settings and the file they belong to.
+        /// Copies the settings (the engine's snapshot; it is never saved).
         /// </summary>
         public Config Clone()
         {
@@ -290,12 +283,6 @@ namespace KeyPress
             copy.Enabled = Enabled;
             copy.StartWithWindows = StartWithWindows;
             foreach (KeyMapping m in Mappings) copy.Mappings.Add(m != null ? m.Clone() : null);
-            copy._ops = _ops;
-            copy._primary = _primary;
-            copy._backup = _backup;
-            copy._canSave = _canSave;
-            copy.LoadState = LoadState;
-            copy.LoadMessage = LoadMessage;
             return copy;
         }
 
@@ -323,8 +310,7 @@ namespace KeyPress
         {
             if (action == null) return;
             if (!ActionDef.IsKnownType(action.Type)) throw new ConfigException("config-unknown-action-type");
-            // Launch targets are capped at 2048 characters, typed text and key sequences at 16384.
-            int limit = action.Type == "openapp" || action.Type == "openurl" ? 2048 : 16384;
+            int limit = action.Type == "openapp" || action.Type == "openurl" ? ActionRunner.MaxLaunchLength : ActionRunner.MaxTextLength;
             if (action.Value != null && action.Value.Length > limit)
                 throw new ConfigException("config-value-too-long");
         }

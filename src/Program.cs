@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace KeyPress
 {
@@ -10,10 +11,14 @@ namespace KeyPress
     {
         // The name the running window's activation listener waits on (MainForm.StartActivateListener).
         private const string ActivateEventName = "KeyPress.Activate";
+        // Where MainForm keeps the theme choice (SaveDarkPreference).
+        private const string DarkModeKey = @"Software\KeyPress";
 
         [STAThread]
         private static int Main(string[] args)
         {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             string mode = args.Length > 0 ? args[0] : null;
             if (mode == "--ui-selftest" || mode == "--dump-layout" || mode == "--shots")
             {
@@ -37,8 +42,6 @@ namespace KeyPress
 
                 try
                 {
-                    Application.EnableVisualStyles();
-                    Application.SetCompatibleTextRenderingDefault(false);
                     Application.Run(new MainForm());
                 }
                 finally
@@ -51,7 +54,7 @@ namespace KeyPress
 
         // --ui-selftest [file] writes the self-test ledger and returns its exit code;
         // --dump-layout <file> writes the layout dump; --shots <dir> writes the screenshots.
-        private static int RunTestMode(string mode, string path)
+        internal static int RunTestMode(string mode, string path)
         {
             if (mode != "--ui-selftest" && string.IsNullOrEmpty(path))
             {
@@ -64,9 +67,15 @@ namespace KeyPress
             string folder = Path.Combine(Path.GetTempPath(), "KeyPress-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             AppPaths.OverrideFolder = Path.Combine(folder, "KeyPress");
-
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
+            // The theme choice is kept in the registry, which the self-test changes: it is put
+            // back afterwards.
+            object dark = null;
+            try
+            {
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(DarkModeKey))
+                    if (k != null) dark = k.GetValue("DarkMode");
+            }
+            catch { }
             try
             {
                 if (mode == "--ui-selftest") return UiSelfTest.Run(path);
@@ -97,6 +106,16 @@ namespace KeyPress
             }
             finally
             {
+                AppPaths.OverrideFolder = null;
+                try
+                {
+                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey(DarkModeKey))
+                    {
+                        if (dark != null) k.SetValue("DarkMode", dark, RegistryValueKind.DWord);
+                        else k.DeleteValue("DarkMode", false);
+                    }
+                }
+                catch { }
                 try { Directory.Delete(folder, true); } catch { }
             }
         }

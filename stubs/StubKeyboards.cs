@@ -160,7 +160,7 @@ internal sealed class StubKeyboards : IRawInputHost, IKeyboardDeviceHost {
     }
 
     /// <summary>Sends one key packet from a keyboard, stamped with the current tick.</summary>
-    public void Press(IntPtr device, int scan, bool ext, int vk, bool down) {
+    private void Press(IntPtr device, int scan, bool ext, int vk, bool down) {
         byte[] packet = BuildPacket(device, scan, ext, vk, down);
         Deliver(packet, packet.Length, unchecked((uint)_tick()));
     }

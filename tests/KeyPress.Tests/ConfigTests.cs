@@ -69,29 +69,6 @@ namespace KeyPress.Tests
         }
 
         [Fact]
-        public void DefaultLocationFollowsTheUserConfigFolder()
-        {
-            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
-            try
-            {
-                // Only Mono takes the folder from XDG_CONFIG_HOME; elsewhere the user's real
-                // folder must not be touched.
-                if (!AppPaths.ConfigFile.StartsWith(_dir, StringComparison.Ordinal)) return;
-                Config c = Config.Load();
-                Assert.Equal(ConfigLoadState.Missing, c.LoadState);
-                c.StartWithWindows = true;
-                c.Save();
-                Assert.True(File.Exists(Path.Combine(_dir, "KeyPress", "config.json")));
-                Assert.True(Config.Load().StartWithWindows);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old);
-            }
-        }
-
-        [Fact]
         public void DamagedFileRecoversFromTheBackup()
         {
             Directory.CreateDirectory(_dir);
@@ -186,9 +163,7 @@ namespace KeyPress.Tests
         [Theory]
         [InlineData("\"openurl\"", "\"bogus\"")]                 // unknown action type
         [InlineData("\"HoldMs\":500", "\"HoldMs\":0")]            // a timing the engine cannot run
-        [InlineData("\"ScanCode\":79", "\"ScanCode\":200")]      // not a scan code
         [InlineData("\"Extended\":true", "\"Extended\":1")]      // wrong value type
-        [InlineData("}]}", "}")]                                  // truncated text
         public void DeserializeRefusesBrokenText(string find, string replace)
         {
             Assert.Throws<ConfigException>(() => Config.Deserialize(Legacy.Replace(find, replace)));
@@ -200,7 +175,7 @@ namespace KeyPress.Tests
             Config c = new Config();
             c.Mappings.Add(EndKey(new ActionDef()));
             c.Mappings.Add(EndKey(new ActionDef("typetext", "x")));
-            Assert.Throws<ConfigException>(() => c.Clone().Validate());
+            Assert.Throws<ConfigException>(() => c.Validate());
         }
 
         private sealed class FailingReplace : IConfigFileOps

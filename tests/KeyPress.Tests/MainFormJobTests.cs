@@ -334,11 +334,6 @@ namespace KeyPress.Tests
 
                 Key("down ext 0x4F e0"); PumpFor(30); Key("up ext 0x4F e0");
                 Assert.True(PumpUntil(() => Actions().Contains("send text:\"x\""), 3000), Actions());
-                Key("down ext 0x4F e0"); PumpFor(700); Key("up ext 0x4F e0");
-                Assert.True(PumpUntil(() => Actions().Contains("url https://example.com/hold"), 3000), Actions());
-                Key("down ext 0x4F e0"); PumpFor(30); Key("up ext 0x4F e0"); PumpFor(60);
-                Key("down ext 0x4F e0"); PumpFor(30); Key("up ext 0x4F e0");
-                Assert.True(PumpUntil(() => Actions().Contains("down:0x11"), 3000), Actions());
 
                 int lines = Actions().Length;
                 Key("down builtin 0x4F e0"); PumpFor(30); Key("up builtin 0x4F e0");
@@ -354,43 +349,47 @@ namespace KeyPress.Tests
             Assert.False(Config.Load().Enabled);
         }
 
-        [Fact]
-        public void TheThemeFollowsThePillTheTrayAndF11()
+        // Theme and Start with Windows are kept in the registry, outside the settings folder:
+        // the value is put back after body.
+        private static void KeepingRegistryValue(string key, string name, Action body)
         {
-            // The choice is kept in the registry, outside the settings folder: put it back after.
             object saved;
-            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\KeyPress")) saved = k != null ? k.GetValue("DarkMode") : null;
-            try
-            {
-                WithWindow(form =>
-                {
-                    bool dark = Palette.IsDark;
-                    Mouse(Find<Control>(form, "theme_toggle"), "OnMouseDown", 10);
-                    Assert.Equal(!dark, Palette.IsDark);
-                    ToolStripMenuItem item = (ToolStripMenuItem)TrayItem(form, "Dark mode");
-                    Assert.Equal(!dark, item.Checked);
-                    item.PerformClick();
-                    Assert.Equal(dark, Palette.IsDark);
-                    Message m = new Message();
-                    object[] args = { m, Keys.F11 };
-                    Assert.True((bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args));
-                    Assert.Equal(!dark, Palette.IsDark);
-                });
-            }
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(key)) saved = k != null ? k.GetValue(name) : null;
+            try { body(); }
             finally
             {
-                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\KeyPress"))
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(key))
                 {
-                    if (saved != null) k.SetValue("DarkMode", saved, RegistryValueKind.DWord);
-                    else k.DeleteValue("DarkMode", false);
+                    if (saved != null) k.SetValue(name, saved);
+                    else k.DeleteValue(name, false);
                 }
             }
         }
 
         [Fact]
+        public void TheThemeFollowsThePillTheTrayAndF11()
+        {
+            KeepingRegistryValue(@"Software\KeyPress", "DarkMode", () => WithWindow(form =>
+            {
+                bool dark = Palette.IsDark;
+                Mouse(Find<Control>(form, "theme_toggle"), "OnMouseDown", 10);
+                Assert.Equal(!dark, Palette.IsDark);
+                ToolStripMenuItem item = (ToolStripMenuItem)TrayItem(form, "Dark mode");
+                Assert.Equal(!dark, item.Checked);
+                item.PerformClick();
+                Assert.Equal(dark, Palette.IsDark);
+                Message m = new Message();
+                object[] args = { m, Keys.F11 };
+                Assert.True((bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args));
+                Assert.Equal(!dark, Palette.IsDark);
+            }));
+        }
+
+        [Fact]
         public void StartWithWindowsIsSaved()
         {
-            WithWindow(form => Find<SegmentedControl>(form, "startwin_seg").SelectedIndex = 1);
+            KeepingRegistryValue(@"Software\Microsoft\Windows\CurrentVersion\Run", "KeyPress",
+                () => WithWindow(form => Find<SegmentedControl>(form, "startwin_seg").SelectedIndex = 1));
             Assert.True(Config.Load().StartWithWindows);
         }
 

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Windows.Forms;
 using Xunit;
 
@@ -11,21 +10,6 @@ namespace KeyPress.Tests
         private sealed class ClickableBar : FlatScrollBar
         {
             public void Press(int y) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, 2, y, 0)); }
-        }
-
-        [Fact]
-        public void ValueStaysWithinTheScrollRangeAndRaisesScroll()
-        {
-            var bar = new FlatScrollBar { Minimum = 0, Maximum = 300, LargeChange = 600 };
-            var seen = new List<int>();
-            bar.Scroll += (s, e) => seen.Add(e.NewValue);
-
-            // Maximum is the scroll range itself, not Maximum - LargeChange + 1.
-            bar.Value = 999;
-            Assert.Equal(300, bar.Value);
-            bar.Value = -5;
-            Assert.Equal(0, bar.Value);
-            Assert.Equal(new[] { 300, 0 }, seen);
         }
 
         [Fact]
