@@ -16,6 +16,10 @@ namespace KeyPress
         private string _keyLabel = "";
         private bool _hover;
         private bool _pressed;
+        // The fitted label font, kept until the label or the face width changes.
+        private Font _fitFont;
+        private string _fitLabel;
+        private int _fitWidth;
 
         public event EventHandler TestPressStart;
         public event EventHandler TestPressEnd;
@@ -39,6 +43,12 @@ namespace KeyPress
                 | ControlStyles.OptimizedDoubleBuffer, true);
             Size = new Size(92, 80);
             Cursor = Cursors.Hand;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _fitFont != null) { _fitFont.Dispose(); _fitFont = null; }
+            base.Dispose(disposing);
         }
 
         protected override void OnMouseEnter(EventArgs e)
@@ -111,19 +121,26 @@ namespace KeyPress
             Rectangle face = new Rectangle(8, _pressed ? 2 : 0, Width - 16, Height - 4);
             TextFormatFlags flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter
                 | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
-            // The largest size whose measured width fits the face is used, so long names such as
-            // "Page Down" shrink instead of being cut; below the minimum they get an ellipsis.
+            if (_fitFont == null || _fitLabel != _keyLabel || _fitWidth != face.Width)
+            {
+                if (_fitFont != null) _fitFont.Dispose();
+                _fitFont = FitFont(g, face.Width, flags);
+                _fitLabel = _keyLabel;
+                _fitWidth = face.Width;
+            }
+            TextRenderer.DrawText(g, _keyLabel, _fitFont, face, Palette.Text, flags | TextFormatFlags.EndEllipsis);
+        }
+
+        // The largest size whose measured width fits the face, so long names such as "Page Down"
+        // shrink instead of being cut; below the minimum they get an ellipsis.
+        private Font FitFont(Graphics g, int width, TextFormatFlags flags)
+        {
             for (float px = MaxLabelPx; ; px -= 1f)
             {
-                using (Font f = new Font("Segoe UI", px, FontStyle.Bold, GraphicsUnit.Pixel))
-                {
-                    Size ts = TextRenderer.MeasureText(g, _keyLabel, f, Size.Empty, flags);
-                    if (ts.Width <= face.Width || px - 1f < MinLabelPx)
-                    {
-                        TextRenderer.DrawText(g, _keyLabel, f, face, Palette.Text, flags | TextFormatFlags.EndEllipsis);
-                        break;
-                    }
-                }
+                Font f = new Font("Segoe UI", px, FontStyle.Bold, GraphicsUnit.Pixel);
+                if (px - 1f < MinLabelPx || TextRenderer.MeasureText(g, _keyLabel, f, Size.Empty, flags).Width <= width)
+                    return f;
+                f.Dispose();
             }
         }
     }

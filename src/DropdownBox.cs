@@ -7,9 +7,9 @@ using System.Windows.Forms;
 namespace KeyPress
 {
     // Drawn replacement for a drop-down list: a framed field showing the selected item and a
-    // chevron. A click (or Space, Enter, F4, Alt+Down) opens the item list below it; Up and Down
-    // step through the items. SelectedIndexChanged is raised only when the user or the
-    // SelectedIndex setter changes the index; SetItems and SelectIndexSilent never raise it.
+    // chevron. A click opens the item list below it. SelectedIndexChanged is raised only when the
+    // user or the SelectedIndex setter changes the index; SetItems and SelectIndexSilent never
+    // raise it.
     internal class DropdownBox : Control
     {
         private readonly List<string> _items = new List<string>();

@@ -130,7 +130,7 @@ namespace KeyPress
         protected bool IsPressed { get { return _pressed; } }
         protected Font LabelFont { get { return _isSmall ? _smallFont : _font; } }
 
-        private Color BackdropColor()
+        protected Color BackdropColor()
         {
             if (!_backdrop.IsEmpty) return _backdrop;
             return Parent != null ? Parent.BackColor : Palette.CardBg;
@@ -170,10 +170,11 @@ namespace KeyPress
             }
             if (_inactive || !Enabled)
             {
-                // Inactive and disabled buttons draw at 40% opacity over the backdrop.
+                // Inactive and disabled buttons draw at 40% opacity over the backdrop; the text
+                // is blended over the faded face instead, as TextRenderer ignores alpha.
+                fg = DrawUtil.Faded(fg, DrawUtil.Faded(bg, BackdropColor()));
                 bg = Color.FromArgb(102, bg.R, bg.G, bg.B);
                 border = Color.FromArgb(102, border.R, border.G, border.B);
-                fg = Color.FromArgb(102, fg.R, fg.G, fg.B);
             }
 
             using (GraphicsPath path = DrawUtil.RoundRect(rect, Radius))

@@ -153,7 +153,6 @@ namespace KeyPress
         private int _stepIndex;
         private int _stepStart;
         private Action _animDone;
-        private bool _animBusy;
         private bool _handVisible;
         private bool _handTap;
         private PointF _handFrom;
@@ -190,7 +189,8 @@ namespace KeyPress
                     | ControlStyles.SupportsTransparentBackColor
                     | ControlStyles.AllPaintingInWmPaint
                     | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = Palette.CardBg;
+            // No BackColor of its own: the deck takes its parent's, so the stepper's corners
+            // (painted in the deck's BackColor) follow the builder body in either theme.
             TabStop = false;
 
             _keyFont = new Font("Segoe UI", 11f, FontStyle.Regular, GraphicsUnit.Pixel);
@@ -301,8 +301,6 @@ namespace KeyPress
                     if (!string.IsNullOrEmpty(id) && !_highlight.Contains(id)) _highlight.Add(id);
                 }
             }
-            // The first highlighted key is panned into view, so the target key is on screen.
-            if (_highlight.Count > 0) ScrollKeyIntoView(_highlight[0]);
             Invalidate();
         }
 
@@ -571,7 +569,6 @@ namespace KeyPress
         {
             _steps = null;
             _animDone = null;
-            _animBusy = false;
             _pressed.Clear();
             ClearTransient();
             _handVisible = false;
@@ -676,7 +673,6 @@ namespace KeyPress
             _handVisible = true;
             _steps = steps;
             _animDone = done;
-            _animBusy = true;
             _stepIndex = 0;
             _stepStart = Environment.TickCount;
             if (steps.Count > 0 && steps[0].Enter != null) steps[0].Enter();
@@ -699,7 +695,6 @@ namespace KeyPress
                     Action done = _animDone;
                     _steps = null;
                     _animDone = null;
-                    _animBusy = false;
                     _handTap = false;
                     ClearTransient();
                     Invalidate();
@@ -751,7 +746,6 @@ namespace KeyPress
 
         private PointF RestPoint()
         {
-            EnsureLayout();
             return new PointF(_scrollX + _viewRect.Width / 2f, KeyboardDeckLayout.BoardHeight - 20f);
         }
 
@@ -780,7 +774,6 @@ namespace KeyPress
         /// <summary>The hold ring, centred on the deck.</summary>
         private Rectangle RingRect()
         {
-            EnsureLayout();
             int size = Math.Min(96, Math.Min(_viewRect.Width, Height) - 16);
             if (size < 24) size = 24;
             int cx = LayoutWidth / 2;
@@ -871,7 +864,6 @@ namespace KeyPress
 
         private void ScrollKeyIntoView(string id)
         {
-            EnsureLayout();
             Rectangle r = BoardLocalRect(id);
             if (r.IsEmpty) return;
             if (r.Left < _scrollX) SetScroll(r.Left);
@@ -1001,7 +993,6 @@ namespace KeyPress
         {
             base.OnMouseDown(e);
             if (e.Button != MouseButtons.Left) return;
-            EnsureLayout();
             int kind;
             string id;
             HitTest(e.Location, out kind, out id);
@@ -1031,7 +1022,6 @@ namespace KeyPress
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
-            EnsureLayout();
             if (_barDragging)
             {
                 int span = _barRect.Width - ThumbRect().Width;
@@ -1101,13 +1091,6 @@ namespace KeyPress
             }
         }
 
-        protected override void OnMouseWheel(MouseEventArgs e)
-        {
-            base.OnMouseWheel(e);
-            // The wheel pans the board sideways.
-            SetScroll(_scrollX - e.Delta / 120 * KeyboardDeckLayout.Pitch * 2);
-        }
-
         private void HandleClick(int kind, string id)
         {
             if (kind == KindBoard) AddKey(id);
@@ -1118,18 +1101,13 @@ namespace KeyPress
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
-            Color parent = Parent != null ? Parent.BackColor : Palette.CardBg;
-            using (SolidBrush b = new SolidBrush(parent))
-            {
-                e.Graphics.FillRectangle(b, ClientRectangle);
-            }
+            DrawUtil.FillParentBack(this, e.Graphics);
         }
 
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            EnsureLayout();
 
             for (int i = 0; i < _zone.Count; i++) DrawZoneItem(g, _zone[i]);
 
@@ -1339,7 +1317,7 @@ namespace KeyPress
 
         internal int TestSimKeyCount { get { return _pressed.Count; } }
         internal int TestHoldsCount { get { return _pressed.Count; } }
-        internal bool TestGestureBusy { get { return _animBusy; } }
+        internal bool TestGestureBusy { get { return _steps != null; } }
         internal bool TestHandTap { get { return _handTap; } }
         internal bool TestHandVisible { get { return _handVisible; } }
         internal bool TestHoldRingActive { get { return _ringActive; } }

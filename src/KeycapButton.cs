@@ -88,9 +88,10 @@ namespace KeyPress
             Color dot = Palette.Err;
             if (Inactive || !Enabled)
             {
+                // The label is blended over the faded face, as TextRenderer ignores alpha.
+                fg = DrawUtil.Faded(fg, DrawUtil.Faded(faceFill, BackdropColor()));
                 faceFill = Fade(faceFill);
                 ink = Fade(ink);
-                fg = Fade(fg);
                 dot = Fade(dot);
             }
             bool live = Enabled && !Inactive;

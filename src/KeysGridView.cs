@@ -32,6 +32,7 @@ namespace KeyPress
         private readonly int _rowH;
         private Font _nameFont;
         private Font _posFont;
+        private int _posW;      // width of "00" in _posFont, measured at the first paint
 
         // ---- press, hold and drag state ----
         private readonly Timer _holdTimer;
@@ -359,12 +360,6 @@ namespace KeyPress
             base.OnDoubleClick(e);
         }
 
-        protected override void OnMouseDoubleClick(MouseEventArgs e)
-        {
-            if (_clickRow < 0 || _clickRow != _selectedIndex) return;
-            base.OnMouseDoubleClick(e);
-        }
-
         private void ArmDrag()
         {
             _dragArmed = true;
@@ -441,16 +436,16 @@ namespace KeyPress
             int w = RowsWidth;
 
             int first = Math.Max(0, _scrollY / _rowH);
-            for (int i = first; i < _mappings.Count; i++)
+            using (Pen divider = new Pen(Palette.Divider, 1f))
             {
-                Rectangle r = RowRect(i);
-                if (r.Y >= ClientSize.Height) break;
-                bool lifted = _dragArmed && i == _downIndex;
-                PaintRow(g, i, r, lifted);
-                // 1 px divider between rows.
-                if (i < _mappings.Count - 1)
+                for (int i = first; i < _mappings.Count; i++)
                 {
-                    using (Pen p = new Pen(Palette.Divider, 1f)) g.DrawLine(p, 0, r.Bottom - 1, w, r.Bottom - 1);
+                    Rectangle r = RowRect(i);
+                    if (r.Y >= ClientSize.Height) break;
+                    bool lifted = _dragArmed && i == _downIndex;
+                    PaintRow(g, i, r, lifted);
+                    // 1 px divider between rows.
+                    if (i < _mappings.Count - 1) g.DrawLine(divider, 0, r.Bottom - 1, w, r.Bottom - 1);
                 }
             }
 
@@ -513,8 +508,8 @@ namespace KeyPress
             TextFormatFlags flags = TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix
                 | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
             string pos = (index + 1).ToString(CultureInfo.InvariantCulture);
-            int posW = TextRenderer.MeasureText(g, "00", _posFont, Size.Empty, flags).Width;
-            Rectangle posRect = new Rectangle(r.X + PadX, r.Y, posW, r.Height);
+            if (_posW == 0) _posW = TextRenderer.MeasureText(g, "00", _posFont, Size.Empty, flags).Width;
+            Rectangle posRect = new Rectangle(r.X + PadX, r.Y, _posW, r.Height);
             TextRenderer.DrawText(g, pos, _posFont, posRect, Palette.Blend(bg, Palette.Text2, alpha), flags | TextFormatFlags.Right);
 
             // Three gesture dots on the right: tap, hold, double tap.

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace KeyPress
@@ -38,9 +37,6 @@ namespace KeyPress
     {
         private const int SB_BOTH = 3;
 
-        [DllImport("user32.dll")]
-        private static extern bool ShowScrollBar(IntPtr hWnd, int wBar, bool bShow);
-
         public FlatScrollPanel()
         {
             SetStyle(ControlStyles.ResizeRedraw |
@@ -56,12 +52,7 @@ namespace KeyPress
         public void HideNativeScrollBar()
         {
             if (!Platform.IsWindows || !IsHandleCreated) return;
-            try
-            {
-                ShowScrollBar(Handle, SB_BOTH, false);
-            }
-            catch (DllNotFoundException) { }
-            catch (EntryPointNotFoundException) { }
+            Native.ShowScrollBar(Handle, SB_BOTH, false);
         }
     }
 

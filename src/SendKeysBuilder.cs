@@ -284,7 +284,8 @@ namespace KeyPress
 
         public void ApplyThemeColors()
         {
-            if (_body != null) _body.BackColor = Hosted ? Palette.CardBg : Palette.WindowBg;
+            // UpdateLayout recolours the body for the new theme.
+            UpdateLayout();
             if (_chips != null) _chips.ApplyThemeColors();
             Invalidate();
         }
@@ -353,11 +354,7 @@ namespace KeyPress
             // _busy is cleared only by the completion callbacks, so a second request during a run
             // is ignored.
             if (_busy) return;
-            if (_action == "sendkeys")
-            {
-                if (SimulateTyped()) _lastAction = new ActionDef(_action, _typedText);
-                return;
-            }
+            if (_action == "sendkeys") { SimulateTyped(); return; }
 
             string label = ActionLabel();
             if (label == null) return;
@@ -553,14 +550,13 @@ namespace KeyPress
             _deck.AnimateCodes(ids, delegate { _chips.SetActiveChip(-1); SimChipStep(chips, i + 1); });
         }
 
-        private bool SimulateTyped()
+        private void SimulateTyped()
         {
             SendKeysParseResult r = SendKeysParser.Parse(_typedText);
-            if (!r.Valid || r.Empty || r.Steps == null || r.Steps.Count == 0) return false;
+            if (!r.Valid || r.Empty || r.Steps == null || r.Steps.Count == 0) return;
 
             _busy = true; _status = "running"; _deck.HandStart();
             SimStep(r.Steps, 0);
-            return true;
         }
 
         private void SimStep(List<SendKeysStep> steps, int i)

@@ -6,10 +6,10 @@ using System.Windows.Forms;
 namespace KeyPress
 {
     // The sun/moon pill in the top bar. Two icon cells (sun, moon) with a pill that slides under
-    // the current mode, followed by the mode's name. A click, Space or Enter flips Mode, which
-    // raises ModeChanged; SetModeSilent changes the look only, for when the theme was switched
-    // elsewhere (tray, F10/F11). Its preferred width is measured from the wider of the two names,
-    // so the pill keeps one width in both modes and fits whatever font replaces Segoe UI.
+    // the current mode, followed by the mode's name. A click flips Mode, which raises ModeChanged;
+    // SetModeSilent changes the look only, for when the theme was switched elsewhere (tray,
+    // F10/F11). Its preferred width is measured from the wider of the two names, so the pill
+    // keeps one width in both modes and fits whatever font replaces Segoe UI.
     internal class ThemeToggleButton : Control
     {
         private const int SlideMs = 150;
@@ -34,13 +34,11 @@ namespace KeyPress
         {
             SetStyle(ControlStyles.UserPaint |
                      ControlStyles.ResizeRedraw |
-                     ControlStyles.Selectable |
                      ControlStyles.SupportsTransparentBackColor |
                      ControlStyles.AllPaintingInWmPaint |
                      ControlStyles.OptimizedDoubleBuffer, true);
             _font = new Font("Segoe UI", 12f, FontStyle.Bold, GraphicsUnit.Pixel);
             Cursor = Cursors.Hand;
-            TabStop = true;
             Size = new Size(GetPreferredSize(Size.Empty).Width, 30);
         }
 
@@ -146,15 +144,8 @@ namespace KeyPress
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            if (e.Button == MouseButtons.Left)
-            {
-                Focus();
-                Flip();
-            }
+            if (e.Button == MouseButtons.Left) Flip();
         }
-
-        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
-        protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
 
         // ---- painting ----
 
@@ -197,16 +188,6 @@ namespace KeyPress
                     TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 
                 using (Pen p = new Pen(Palette.Ink, 1.5f)) g.DrawPath(p, outer);
-            }
-
-            if (Focused)
-            {
-                Rectangle fr = new Rectangle(r.X + 2, r.Y + 2, r.Width - 4, r.Height - 4);
-                using (GraphicsPath fp = DrawUtil.RoundRect(fr, 2))
-                using (Pen p = new Pen(Palette.Accent, 2f))
-                {
-                    g.DrawPath(p, fp);
-                }
             }
         }
 

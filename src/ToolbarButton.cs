@@ -8,17 +8,15 @@ namespace KeyPress
     // A top-bar button (Save, Refresh): a rounded button with an optional icon before its text.
     // A click flashes it in the accent colour, fading out over FlashMs, as feedback that the
     // action ran. The flash plays also under reduced motion: it is feedback, not decoration. The
-    // size is whatever the owner sets.
-    internal class ToolbarButton : Control
+    // size is whatever the owner sets. It is a FlatButton (font, hover, press, background) with
+    // its own face, and takes no focus.
+    internal class ToolbarButton : FlatButton
     {
         private const int FlashMs = 600;
         private const int IconSize = 14;
         private const int IconGap = 6;
 
         private ToolbarIcon _icon = ToolbarIcon.None;
-        private Font _font;
-        private bool _hover;
-        private bool _pressed;
 
         private bool _flashing;
         private int _flashStart;
@@ -27,13 +25,8 @@ namespace KeyPress
 
         public ToolbarButton()
         {
-            SetStyle(ControlStyles.UserPaint |
-                     ControlStyles.ResizeRedraw |
-                     ControlStyles.SupportsTransparentBackColor |
-                     ControlStyles.AllPaintingInWmPaint |
-                     ControlStyles.OptimizedDoubleBuffer, true);
-            _font = new Font("Segoe UI", 13f, FontStyle.Regular, GraphicsUnit.Pixel);
-            Cursor = Cursors.Hand;
+            SetStyle(ControlStyles.Selectable, false);
+            TabStop = false;
             _flashTimer = new Timer();
             _flashTimer.Interval = 15;
             _flashTimer.Tick += delegate { OnFlashTick(); };
@@ -45,7 +38,6 @@ namespace KeyPress
             {
                 _flashTimer.Stop();
                 _flashTimer.Dispose();
-                if (_font != null) { _font.Dispose(); _font = null; }
             }
             base.Dispose(disposing);
         }
@@ -54,12 +46,6 @@ namespace KeyPress
         {
             get { return _icon; }
             set { if (_icon != value) { _icon = value; Invalidate(); } }
-        }
-
-        protected override void OnTextChanged(EventArgs e)
-        {
-            base.OnTextChanged(e);
-            Invalidate();
         }
 
         // ---- flash ----
@@ -106,34 +92,7 @@ namespace KeyPress
             base.OnClick(e);
         }
 
-        protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); _hover = true; Invalidate(); }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            if (e.Button == MouseButtons.Left && Enabled) { _pressed = true; Invalidate(); }
-            base.OnMouseDown(e);
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            if (_pressed) { _pressed = false; Invalidate(); }
-            base.OnMouseUp(e);
-        }
-
         // ---- painting ----
-
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            DrawUtil.FillParentBack(this, e.Graphics);
-        }
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -142,16 +101,17 @@ namespace KeyPress
             Rectangle r = new Rectangle(0, 0, Width - 1, Height - 1);
             if (r.Width <= 0 || r.Height <= 0) return;
 
-            Color bg = _pressed ? Palette.Blend(Palette.BtnBg, Palette.Text, 0.18f)
-                : (_hover ? Palette.Blend(Palette.BtnBg, Palette.Text, 0.10f) : Palette.BtnBg);
+            Color bg = IsPressed ? Palette.Blend(Palette.BtnBg, Palette.Text, 0.18f)
+                : (IsHover ? Palette.Blend(Palette.BtnBg, Palette.Text, 0.10f) : Palette.BtnBg);
             if (_flashLevel > 0f) bg = Palette.Blend(bg, Palette.Accent, 0.55f * _flashLevel);
             Color border = _flashLevel > 0f ? Palette.Blend(Palette.ControlBorder, Palette.Accent, _flashLevel) : Palette.ControlBorder;
             Color fg = Palette.Text;
             if (!Enabled)
             {
+                // The text is blended over the faded face, as TextRenderer ignores alpha.
+                fg = DrawUtil.Faded(fg, DrawUtil.Faded(bg, BackdropColor()));
                 bg = DrawUtil.WithAlpha(bg, 0.4f);
                 border = DrawUtil.WithAlpha(border, 0.4f);
-                fg = DrawUtil.WithAlpha(fg, 0.4f);
             }
 
             using (GraphicsPath path = DrawUtil.RoundRect(r, 6))
@@ -162,7 +122,7 @@ namespace KeyPress
 
             // Icon and text are centred together, from the measured text width.
             TextFormatFlags flags = TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
-            int textW = TextRenderer.MeasureText(g, Text ?? "", _font, new Size(int.MaxValue, Height), flags).Width;
+            int textW = TextRenderer.MeasureText(g, Text ?? "", LabelFont, new Size(int.MaxValue, Height), flags).Width;
             int iconW = _icon == ToolbarIcon.None ? 0 : IconSize + IconGap;
             int x = (Width - iconW - textW) / 2;
             if (x < 4) x = 4;
@@ -173,7 +133,7 @@ namespace KeyPress
                 else DrawSave(g, ir, fg);
             }
             Rectangle tr = new Rectangle(x + iconW, 0, Math.Max(0, Width - x - iconW - 4), Height);
-            TextRenderer.DrawText(g, Text ?? "", _font, tr, fg, flags | TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(g, Text ?? "", LabelFont, tr, fg, flags | TextFormatFlags.EndEllipsis);
         }
 
         // A circular arrow: a circle open at the top, with an arrowhead at the end of the sweep
