@@ -459,6 +459,25 @@ namespace KeyPress.Tests
         }
 
         [Fact]
+        public void UnpluggingTheKeyboardStopsMappingAndPluggingItBackResumesIt()
+        {
+            Write("config.json", Settings(500, true, EndKey));
+            WithWindow(form =>
+            {
+                Label status = Find<Label>(form, "devsub");
+                Assert.EndsWith("listening", status.Text);
+                try
+                {
+                    Key("remove ext");
+                    Assert.True(PumpUntil(() => !status.Text.EndsWith("listening"), 3000), status.Text);
+                }
+                finally { Key("arrive ext"); }
+                Assert.True(PumpUntil(() => status.Text.EndsWith("listening"), 5000), status.Text);
+            });
+            Assert.Contains("mapping stopped", Log());
+        }
+
+        [Fact]
         public void TheCardsCollapseAndExpand()
         {
             WithWindow(form =>
