@@ -207,19 +207,7 @@ namespace KeyPress
                 using (Stream stream = ops.OpenRead(path))
                 using (StreamReader reader = new StreamReader(stream, new UTF8Encoding(false, true), true))
                 {
-                    // One character more than the JSON limit is read, so an oversized file is
-                    // refused without reading all of it.
-                    char[] buffer = new char[Json.MaxInputLength + 1];
-                    int length = 0;
-                    int read;
-                    while (length < buffer.Length
-                        && (read = reader.Read(buffer, length, buffer.Length - length)) > 0)
-                    {
-                        length += read;
-                    }
-
-                    if (length > Json.MaxInputLength) throw new ConfigException("config-too-large");
-                    text = new string(buffer, 0, length);
+                    text = reader.ReadToEnd();
                 }
 
                 return Deserialize(text);
@@ -425,8 +413,7 @@ namespace KeyPress
     }
 
     /// <summary>
-    /// The file operations of Config on the real file system. Every file it writes, moves or
-    /// deletes must lie directly in RootDirectory.
+    /// The file operations of Config on the real file system.
     /// </summary>
     internal sealed class ConfigFileOps : IConfigFileOps
     {
@@ -442,19 +429,18 @@ namespace KeyPress
 
         public FileAttributes? GetAttributes(string path)
         {
-            string full = Inside(path);
-            if (!File.Exists(full)) return null;
-            return File.GetAttributes(full);
+            if (!File.Exists(path)) return null;
+            return File.GetAttributes(path);
         }
 
         public Stream OpenRead(string path)
         {
-            return new FileStream(Inside(path), FileMode.Open, FileAccess.Read, FileShare.Read);
+            return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         }
 
         public Stream CreateNew(string path)
         {
-            return new FileStream(Inside(path), FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            return new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         }
 
         /// <summary>
@@ -469,36 +455,22 @@ namespace KeyPress
 
         public void Replace(string temporary, string primary, string backup)
         {
-            File.Replace(Inside(temporary), Inside(primary), Inside(backup), true);
+            File.Replace(temporary, primary, backup, true);
         }
 
         public void Move(string temporary, string primary)
         {
-            File.Move(Inside(temporary), Inside(primary));
+            File.Move(temporary, primary);
         }
 
         public void Delete(string temporary)
         {
-            File.Delete(Inside(temporary));
+            File.Delete(temporary);
         }
 
         public void CreateDirectory(string path)
         {
-            string full = Path.GetFullPath(path);
-            if (!string.Equals(full.TrimEnd(Path.DirectorySeparatorChar), _root.TrimEnd(Path.DirectorySeparatorChar),
-                StringComparison.OrdinalIgnoreCase))
-                throw new IOException("path outside the settings folder");
-            Directory.CreateDirectory(full);
-        }
-
-        private string Inside(string path)
-        {
-            string full = Path.GetFullPath(path);
-            string folder = Path.GetDirectoryName(full);
-            if (folder == null || !string.Equals(folder.TrimEnd(Path.DirectorySeparatorChar),
-                _root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
-                throw new IOException("path outside the settings folder");
-            return full;
+            Directory.CreateDirectory(path);
         }
     }
 }

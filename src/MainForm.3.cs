@@ -543,13 +543,9 @@ namespace KeyPress
 
             string newText = input.Text;
             newText = TruncateActionValue(newText, a.Type);
-            if (IsLaunchType(a.Type))
-            {
-                newText = NormalizeLaunchText(newText);
-            }
 
-            // Truncation and quoting may change the text; assigning it back runs under the guard
-            // so this handler does not call itself.
+            // Truncation may change the text; assigning it back runs under the guard so this
+            // handler does not call itself.
             if (!string.Equals(newText, input.Text, StringComparison.Ordinal))
             {
                 _updatingGestureUi = true;
@@ -563,7 +559,8 @@ namespace KeyPress
                 }
             }
 
-            a.Value = newText;
+            // The field keeps what is typed; the stored launch value is the normalised one.
+            a.Value = IsLaunchType(a.Type) ? NormalizeLaunchText(newText) : newText;
             _keysView.Invalidate();
             // Value edits are debounced through the save timer rather than saved on each
             // keystroke.

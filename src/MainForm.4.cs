@@ -1006,7 +1006,7 @@ namespace KeyPress
         }
 
         // Marks the close as a real exit rather than a minimize to tray.
-        private void ExitApp()
+        internal void ExitApp()
         {
             _reallyExit = true;
             Close();

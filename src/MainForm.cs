@@ -261,7 +261,7 @@ namespace KeyPress {
             // the 500 ms debounce would not reach the saved file.
             _btnSave.Click += (s, e) => {
                 FlushGestureSave();
-                SaveConfig("manual");
+                if (!SaveConfig("manual")) return;
                 if (_toast != null) _toast.Show("Settings saved", 1400);
                 LogLine("Settings saved");
             };

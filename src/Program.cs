@@ -94,7 +94,8 @@ namespace KeyPress
                 }
                 finally
                 {
-                    try { form.Hide(); } catch { }
+                    // Ended as the tray's Exit ends it, so the tray icon goes too.
+                    try { form.ExitApp(); } catch { }
                     try { form.Dispose(); } catch { }
                 }
                 return 0;

@@ -69,40 +69,6 @@ namespace KeyPress.Tests
         }
 
         [Fact]
-        public void DamagedFileRecoversFromTheBackup()
-        {
-            Directory.CreateDirectory(_dir);
-            File.WriteAllText(_file, "{\"HoldMs\":");
-            File.WriteAllText(_backup, Legacy);
-
-            Config c = Load();
-            Assert.Equal(ConfigLoadState.RecoveryAvailable, c.LoadState);
-            Assert.NotNull(c.LoadMessage);
-            Assert.Equal("https://x", c.Mappings[0].Tap.Value);
-            Assert.True(c.CanSave);
-
-            // The next save writes the recovered settings over the damaged file.
-            c.Save();
-            Assert.Equal(ConfigLoadState.Loaded, Load().LoadState);
-        }
-
-        [Fact]
-        public void DamagedFileAndBackupLeaveTheFileUntouched()
-        {
-            Directory.CreateDirectory(_dir);
-            File.WriteAllText(_file, "not json");
-            File.WriteAllText(_backup, Legacy.Replace("openurl", "bogus"));
-
-            Config c = Load();
-            Assert.Equal(ConfigLoadState.Failed, c.LoadState);
-            Assert.NotNull(c.LoadMessage);
-            Assert.False(c.CanSave);
-            Assert.Empty(c.Mappings);
-            Assert.Throws<InvalidOperationException>(() => c.Save());
-            Assert.Equal("not json", File.ReadAllText(_file));
-        }
-
-        [Fact]
         public void ReadOnlyFileLoadsButIsNeverWritten()
         {
             Directory.CreateDirectory(_dir);

@@ -204,6 +204,7 @@ namespace KeyPress.Tests
             });
             Assert.Equal("{\"HoldMs\":", File.ReadAllText(AppPaths.ConfigFile));
             Assert.Contains("Save skipped", Log());
+            Assert.DoesNotContain("Settings saved", Log());
         }
 
         [Fact]
@@ -290,13 +291,31 @@ namespace KeyPress.Tests
             WithWindow(form =>
             {
                 Find<KeysGridView>(form, "keys_scroll").SelectedIndex = 0;
-                Find<DropdownBox>(form, "g1_dropdown").SelectedIndex = 2;
-                Find<FramedInput>(form, "g1_input").Text = "\"https://example.com/a\"";
+                Find<DropdownBox>(form, "g1_dropdown").SelectedIndex = 1;
+                // Typed key by key: each key goes in at the caret.
+                TextBox box = Find<FramedInput>(form, "g1_input").InnerTextBox;
+                foreach (char c in "\"C:\\Program Files\\My App\\app.exe\" ") box.SelectedText = c.ToString();
+                Assert.Equal("\"C:\\Program Files\\My App\\app.exe\" ", box.Text);
                 Click(Find<Control>(form, "btn_save"));
             });
             ActionDef tap = Config.Load().Mappings.Single().Tap;
-            Assert.Equal("openurl", tap.Type);
-            Assert.Equal("https://example.com/a", tap.Value);
+            Assert.Equal("openapp", tap.Type);
+            Assert.Equal("C:\\Program Files\\My App\\app.exe", tap.Value);
+        }
+
+        [Fact]
+        public void ClosingHidesTheWindowToTheTrayAndASecondStartBringsItBack()
+        {
+            WithWindow(form =>
+            {
+                form.Close();
+                Assert.False(form.Visible);
+                Assert.False(form.IsDisposed);
+                // What a second start signals (Program.Main, or the stand-in's relay under Mono).
+                using (EventWaitHandle activate = new EventWaitHandle(false, EventResetMode.AutoReset, "KeyPress.Activate"))
+                    activate.Set();
+                Assert.True(PumpUntil(() => form.Visible, 3000));
+            });
         }
 
         [Fact]

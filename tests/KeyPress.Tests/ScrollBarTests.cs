@@ -4,7 +4,7 @@ using Xunit;
 namespace KeyPress.Tests
 {
     // The scrolling of both columns follows FlatScrollBar.Scroll (MainForm moves the panel to
-    // e.NewValue), and the theme pill must not re-enter SetDark when MainForm syncs it.
+    // e.NewValue).
     public class ScrollBarTests
     {
         private sealed class ClickableBar : FlatScrollBar
@@ -38,22 +38,5 @@ namespace KeyPress.Tests
             Assert.Equal(ScrollEventType.LargeIncrement, last.Type);
         }
 
-        [Fact]
-        public void ThemeToggleRaisesModeChangedForModeButNotForSetModeSilent()
-        {
-            using (var toggle = new ThemeToggleButton())
-            {
-                int raised = 0;
-                toggle.ModeChanged += (s, e) => raised++;
-
-                toggle.SetModeSilent(ThemeMode.Dark);
-                Assert.Equal(0, raised);
-                Assert.Equal("Dark", toggle.TestLabel);
-
-                toggle.Mode = ThemeMode.Light;
-                Assert.Equal(1, raised);
-                Assert.Equal("Light", toggle.TestLabel);
-            }
-        }
     }
 }

@@ -8,7 +8,7 @@ using Xunit;
 namespace KeyPress.Tests
 {
     /// <summary>
-    /// The built-in UI self-test and the layout dump, run as the program's start switches run them
+    /// The built-in UI self-test, the layout dump and the screenshots, run as the program's start switches run them
     /// (a temporary settings folder, the theme choice put back). Needs a display (Xvfb).
     /// </summary>
     public class SelfTestTests
@@ -59,6 +59,18 @@ namespace KeyPress.Tests
                     Assert.Equal(5, row.Length);
                     Assert.True(int.Parse(row[3]) > 0 && int.Parse(row[4]) > 0, name + " has no size");
                 }
+            });
+        }
+
+        [Fact]
+        public void ShotsWritesItsPictures()
+        {
+            RunMode("--shots", "shots", dir =>
+            {
+                string[] shots = Directory.GetFiles(dir, "*.png");
+                Assert.Contains(shots, f => Path.GetFileName(f) == "interact-window.png");
+                foreach (string f in shots)
+                    using (System.Drawing.Image picture = System.Drawing.Image.FromFile(f)) Assert.True(picture.Width > 0);
             });
         }
     }
