@@ -38,9 +38,10 @@ namespace KeyPress
             {
                 if (form != null)
                 {
-                    // Hide and Dispose are guarded separately so a failure in one still lets the
-                    // other run. Cleanup errors never change the exit code.
-                    try { form.Hide(); } catch { }
+                    // Ending and Dispose are guarded separately so a failure in one still lets the
+                    // other run. Cleanup errors never change the exit code. The window is ended as
+                    // the tray's Exit ends it, so the tray icon goes too.
+                    try { form.ExitApp(); } catch { }
                     try { form.Dispose(); } catch { }
                 }
             }
