@@ -312,9 +312,10 @@ namespace KeyPress.Tests
                 Assert.False(form.Visible);
                 Assert.False(form.IsDisposed);
                 // What a second start signals (Program.Main, or the stand-in's relay under Mono).
+                // Listeners of earlier tests' windows may still wait on the same event, and each
+                // Set wakes one waiter, so it is set until this window answers.
                 using (EventWaitHandle activate = new EventWaitHandle(false, EventResetMode.AutoReset, "KeyPress.Activate"))
-                    activate.Set();
-                Assert.True(PumpUntil(() => form.Visible, 3000));
+                    Assert.True(PumpUntil(() => { activate.Set(); return form.Visible; }, 3000));
             });
         }
 
