@@ -131,7 +131,7 @@ namespace KeyPress {
             Add(list, "ctrl", 0, 5.5f, 1.25f, 1);
             Add(list, "win", 1.25f, 5.5f, 1.25f, 1);
             Add(list, "alt", 2.5f, 5.5f, 1.25f, 1);
-            Add(list, "space", 3.75f, 5.5f, 3.125f, 1);
+            Add(list, "space", 3.75f, 5.5f, 6.25f, 1);
             Add(list, "alt2", 10, 5.5f, 1.25f, 1);
             Add(list, "win2", 11.25f, 5.5f, 1.25f, 1);
             Add(list, "menu", 12.5f, 5.5f, 1.25f, 1);

@@ -231,7 +231,7 @@ namespace KeyPress
                 // 100 before clamping.
                 int remainder = (typed - _minimum) % _step;
                 if (remainder != 0)
-                    typed = typed - remainder + (remainder >= _step / 2 ? _step : 0);
+                    typed = typed - remainder + (remainder * 2 >= _step ? _step : 0);
                 Value = typed;
             }
             // The box is always rewritten. When rounding lands on the current value the setter

@@ -127,7 +127,8 @@ namespace KeyPress
                 Invalidate();
                 return;
             }
-            if (value.Contains(e.Location))
+            // A click into a running edit keeps the digits typed so far.
+            if (value.Contains(e.Location) && !_editing)
             {
                 BeginEdit();
             }

@@ -160,6 +160,11 @@ namespace KeyPress
             if (string.IsNullOrEmpty(_config.DevicePath) &&
                 string.IsNullOrEmpty(_config.DeviceVidPid)) return null;
 
+            // The saved path wins over an identical keyboard listed before it; only then does the
+            // VID/PID fallback below apply.
+            int row = FindDeviceRow(_config.DevicePath, null, true);
+            if (row >= 0) return _deviceList[row];
+
             foreach (KeyboardDevice d in _deviceList)
             {
                 // Only selectable rows qualify as the saved keyboard.
@@ -938,10 +943,12 @@ namespace KeyPress
                             g.DrawString("K", f, b, (32 - sz.Width) / 2, (32 - sz.Height) / 2 - 1);
                         }
                     }
-                    // Icon.FromHandle wraps the HICON from GetHicon. The bitmap is disposed on
-                    // return, and the icon draws from the handle.
+                    // Icon.FromHandle only wraps the HICON from GetHicon and never frees it, so the
+                    // icon returned is a clone that owns its own copy, and the HICON is destroyed.
                     IntPtr h = bmp.GetHicon();
-                    return Icon.FromHandle(h);
+                    Icon icon = (Icon)Icon.FromHandle(h).Clone();
+                    if (Platform.IsWindows) DestroyIcon(h);
+                    return icon;
                 }
             }
             catch { return SystemIcons.Application; }

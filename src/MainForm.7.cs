@@ -327,7 +327,7 @@ namespace KeyPress
             C("ui.interact.chips.end.open", () => chips.FirstOpenMods() != null);
             chips.TestClickEnd(0);
             model.AddKey("esc", "Esc");
-            C("ui.interact.chips.end.sealed", () => builder.TestModel.BuilderString() == "ctrl; esc");
+            C("ui.interact.chips.end.sealed", () => builder.TestModel.BuilderString() == "ctrl+shift; esc");
             model.Clear();
 
             // Step: close the open step, then a key starts a new one.
@@ -337,7 +337,7 @@ namespace KeyPress
             // Same closing effect as End on a chip, but done with the builder-wide Step button.
             chips.TestClickStep();  // STEP button
             model.AddKey("esc", "Esc");
-            C("ui.interact.chips.step.sealed", () => builder.TestModel.BuilderString() == "ctrl; esc");
+            C("ui.interact.chips.step.sealed", () => builder.TestModel.BuilderString() == "ctrl+shift; esc");
             model.Clear();
 
             // Step with three open modifiers.
@@ -347,7 +347,7 @@ namespace KeyPress
             chips.TestRefresh();
             chips.TestClickStep();
             model.AddKey("esc", "Esc");
-            C("ui.interact.chips.step.first-open", () => builder.TestModel.BuilderString() == "; esc");
+            C("ui.interact.chips.step.first-open", () => builder.TestModel.BuilderString() == "ctrl+alt+shift; esc");
             model.Clear();
 
             // Clear empties both the chips and the raw atoms.

@@ -20,13 +20,16 @@ namespace KeyPress {
         private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
 
         // ---------------- Native calls -----------------
-        // Both calls exist only on Windows. Elsewhere no key is reported down and the query
-        // fails, so OsReducedMotion keeps the animations on.
+        // These calls exist only on Windows. Elsewhere no key is reported down and the query
+        // fails, so OsReducedMotion keeps the animations on; DestroyIcon is called only there.
         [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetAsyncKeyState")]
         private static extern short NativeGetAsyncKeyState(int vKey);
 
         [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SystemParametersInfo", SetLastError = true)]
         private static extern bool NativeSystemParametersInfo(uint uiAction, uint uiParam, out int pvParam, uint fWinIni);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         private static short GetAsyncKeyState(int vKey) {
             return Platform.IsWindows ? NativeGetAsyncKeyState(vKey) : (short)0;

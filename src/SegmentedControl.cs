@@ -421,7 +421,7 @@ namespace KeyPress
             // 3 px inset on each side, never below 1 px wide.
             int inset = rect.Width - 6; if (inset < 1) inset = 1;
             Rectangle contentRect = new Rectangle(rect.X + 3, rect.Y, inset, Height);
-            TextFormatFlags flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter;
+            TextFormatFlags flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping;
             TextRenderer.DrawText(g, _labels[index], _onOffFont, contentRect, color, flags);
         }
 

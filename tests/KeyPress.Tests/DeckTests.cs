@@ -18,6 +18,8 @@ namespace KeyPress.Tests
                 b.SetBounds(0, 0, 620, 120);
                 b.SetAction("sendkeys");
                 KeyboardDeck deck = b.Deck;
+                // The space bar reaches the right-hand Alt, one key gap away, as every key of a row does.
+                Assert.Equal(deck.TestBoardLocalKeyRect("alt2").Left, deck.TestBoardLocalKeyRect("space").Right + KeyboardDeckLayout.Gap);
                 // The deck's stepper gives the length of the next dropped wait.
                 deck.SetWaitValue(300);
                 // Below the chip row, inside the drop well, so no drop lands on a chip.

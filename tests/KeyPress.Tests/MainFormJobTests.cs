@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -349,6 +350,10 @@ namespace KeyPress.Tests
             {
                 Label status = Find<Label>(form, "devsub");
                 Assert.EndsWith("paused", status.Text);
+                // An identical keyboard (same VID/PID, another path) listed first must not take the mapping.
+                List<KeyboardDevice> devices = (List<KeyboardDevice>)typeof(MainForm).GetField("_deviceList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                KeyboardDevice saved = devices.Single(d => d.Path == StubKeyboards.ExternalPath);
+                devices.Insert(0, new KeyboardDevice { Path = saved.Path.Replace("&0&0000#", "&0&0001#"), Handle = new IntPtr(0x1003), Name = saved.Name, VidPid = saved.VidPid, Display = saved.Display, IsSelectable = true });
                 Find<SegmentedControl>(form, "mapping_seg").SelectedIndex = 1;
                 Assert.EndsWith("listening", status.Text);
 

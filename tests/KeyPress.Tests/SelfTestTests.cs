@@ -42,6 +42,8 @@ namespace KeyPress.Tests
             {
                 string[] lines = File.ReadAllLines(ledger);
                 Assert.DoesNotContain(lines, l => l.StartsWith("FAIL ui.harness.exception", StringComparison.Ordinal));
+                // A step sealed by "+ step" keeps all its open modifiers.
+                Assert.Contains("PASS ui.interact.chips.step.first-open", lines);
                 Assert.StartsWith("SUMMARY ", lines.Last());
             });
         }
