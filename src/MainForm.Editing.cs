@@ -145,7 +145,7 @@ namespace KeyPress
             if (k >= Keys.F1 && k <= Keys.F12)
             {
                 // Only F1 to F12 are covered; F5 gives "f5".
-                return "f" + ((int)(k - Keys.F1) + 1).ToString(CultureInfo.InvariantCulture);
+                return "f" + ((k - Keys.F1) + 1).ToString(CultureInfo.InvariantCulture);
             }
 
             switch (k)

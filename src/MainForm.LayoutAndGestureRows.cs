@@ -287,12 +287,12 @@ namespace KeyPress
             // The general card is laid out even when collapsed, because its expanded height is
             // needed whenever it is expanded.
             int genInnerH = LayoutGeneralCard();
-            int genH = _generalExpanded ? genInnerH : 40;
+            int genH = _generalExpanded ? genInnerH : CardTitleHeight;
             // Cards are 16 px from the top with a 14 px gap between them. An expanded general card
             // (405) and expanded activity (150) give top1 435, top2 599 and keysBottom 820.
             int top1 = 16 + genH + 14;
 
-            int actH = _activityExpanded ? 150 : 40;
+            int actH = _activityExpanded ? 150 : CardTitleHeight;
             int top2 = top1 + actH + 14;
 
             ApplySidebarBounds(genH, top1, actH, top2);
@@ -394,7 +394,7 @@ namespace KeyPress
             }
             // The shortcut card is the 40 px header, then the builder, then 8 px, with a minimum
             // of 150. A 300-high builder gives 348.
-            int kbH = 40 + builderH + 8;
+            int kbH = CardTitleHeight + builderH + 8;
             if (kbH < 150) kbH = 150;
             _kbCard.Height = kbH;
             if (vb != null)
@@ -708,9 +708,9 @@ namespace KeyPress
         {
             if (type == "openapp" || type == "openurl")
             {
-                return 2048;
+                return ActionRunner.MaxLaunchLength;
             }
-            return 16384;
+            return ActionRunner.MaxTextLength;
         }
 
         private static string TruncateActionValue(string value, string type)
