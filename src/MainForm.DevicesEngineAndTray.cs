@@ -997,15 +997,15 @@ namespace KeyPress
 
         private void TogglePause()
         {
-            // The tray toggles "mapping on", form-side "pause" is its inverse.
-            bool wantPaused = !_config.Enabled;
-            bool segPaused = _mappingSeg != null && _mappingSeg.SelectedIndex == 1;
-            if (segPaused == wantPaused && _config.Enabled == wantPaused) return;
-            if (segPaused != wantPaused)
+            // The tray flips "mapping on": the wanted state is the opposite of the saved one.
+            bool wantOn = !_config.Enabled;
+            bool segOn = _mappingSeg != null && _mappingSeg.SelectedIndex == 1;
+            if (segOn == wantOn && _config.Enabled == wantOn) return;
+            if (segOn != wantOn)
             {
                 // Setting the segment raises its own handler. Returning here keeps
                 // OnEnabledChanged from running twice.
-                _mappingSeg.SelectedIndex = wantPaused ? 1 : 0;  // fires OnToggle->OnEnabledChanged
+                _mappingSeg.SelectedIndex = wantOn ? 1 : 0;  // fires SelectedIndexChanged->OnEnabledChanged
                 return;
             }
             // The segment already shows the wanted state, so the change is applied directly.
@@ -1051,7 +1051,7 @@ namespace KeyPress
                 sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                     "{0} {1} {2} {3} {4}", c.Name, relative.X, relative.Y, c.Width, c.Height));
             }
-            foreach (Control k in c.Controls) DumpControlRecursive(k, sb);
+            foreach (Control child in c.Controls) DumpControlRecursive(child, sb);
         }
     }
 }

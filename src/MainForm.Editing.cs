@@ -821,7 +821,7 @@ namespace KeyPress
                 if (pressed != null && !IsDeviceSelected(pressed))
                 {
                     string currentName = CurrentSelectedDevice() != null ? CurrentSelectedDevice().Display : "(nothing selected)";
-                    DialogResult ch = MessageBox.Show(this,
+                    DialogResult choice = MessageBox.Show(this,
                         "That key was pressed on:\r\n    " + pressed.Display + "\r\n\r\n" +
                         "but mapping is currently set for:\r\n    " + currentName + "\r\n\r\n" +
                         "Yes = use THIS keyboard for mapping\r\n" +
@@ -831,12 +831,12 @@ namespace KeyPress
                         MessageBoxButtons.YesNoCancel,
                         MessageBoxIcon.Question);
 
-                    if (ch == DialogResult.Cancel)
+                    if (choice == DialogResult.Cancel)
                     {
                         return;
                     }
 
-                    if (ch == DialogResult.Yes)
+                    if (choice == DialogResult.Yes)
                     {
                         SelectDevice(pressed);
                     }

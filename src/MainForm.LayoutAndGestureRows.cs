@@ -347,15 +347,15 @@ namespace KeyPress
 
         private int LayoutMainColumn(int mainW, int mainH)
         {
-            const int s22 = 22;
+            const int margin = 22;
 
             // Detail header: Remove button pinned right, title block between.
-            _removeBtn.Left = Math.Max(0, mainW - 104 - s22);
+            _removeBtn.Left = Math.Max(0, mainW - 104 - margin);
             // For a main column of 800, the Remove button sits at 674 and the title gets 528. The
             // second clamp runs last, so on very narrow columns it can win over the 60 px minimum.
             int titleWidth = _removeBtn.Left - 16 - 130;
             if (titleWidth < 60) titleWidth = 60;
-            int maxTitle = mainW - s22 - 130;
+            int maxTitle = mainW - margin - 130;
             if (titleWidth > maxTitle) titleWidth = maxTitle;
             _detailTitle.Width = titleWidth;
             _detailSub.Width = titleWidth;
