@@ -357,7 +357,7 @@ namespace KeyPress
         }
 
         // Rewrite every stored launch value that NormalizeLaunchText would change
-        // (e.g. missing surrounding quotes) and save if anything changed.
+        // (e.g. surrounding quotes or spaces) and save if anything changed.
         private void NormalizeStoredLaunchValues()
         {
             if (_config == null || _config.Mappings == null)
