@@ -377,22 +377,22 @@ namespace KeyPress
                 SelectGesture(gs[i]);
                 LayoutControls();
                 Pump();
-                // inext is a per-iteration copy of i for the delegates.
-                int inext = i;
+                // selIndex is a per-iteration copy of i for the delegates.
+                int selIndex = i;
                 string head = "ui.layout.sel" + i.ToString(CultureInfo.InvariantCulture) + ".";
                 C(head + "one-visible", delegate { return VisibleBuilderCount() == 1; });
                 C(head + "which-visible", delegate {
-                    return bs[inext].Visible && OthersHidden(inext); });
-                C(head + "visible-parent", delegate { return object.ReferenceEquals(bs[inext].Parent, _kbCard); });
-                C(head + "visible-top", delegate { return bs[inext].Top == 39; });
-                C(head + "visible-height", delegate { return bs[inext].Height == bs[inext].DesiredHeight; });
-                C(head + "visible-in-card", delegate { return bs[inext].Bottom <= _kbCard.Height; });
+                    return bs[selIndex].Visible && OthersHidden(selIndex); });
+                C(head + "visible-parent", delegate { return object.ReferenceEquals(bs[selIndex].Parent, _kbCard); });
+                C(head + "visible-top", delegate { return bs[selIndex].Top == 39; });
+                C(head + "visible-height", delegate { return bs[selIndex].Height == bs[selIndex].DesiredHeight; });
+                C(head + "visible-in-card", delegate { return bs[selIndex].Bottom <= _kbCard.Height; });
                 // The 24 px gap must match the card-gap check that runs later.
                 C(head + "kbcard-follows", delegate { return _kbCard.Top == _gestCard.Bottom + 24; });
                 C(head + "kbcard-min-height", delegate { return _kbCard.Height >= 150; });
                 C(head + "kbcard-covers-builder", delegate {
                     // 40 px is the same title band that target-in-title bounds _kbTarget by.
-                    return _kbCard.Height >= 40 + bs[inext].DesiredHeight; });
+                    return _kbCard.Height >= 40 + bs[selIndex].DesiredHeight; });
                 C(head + "target-in-title", delegate {
                     return _kbTarget.Top >= 0 && _kbTarget.Bottom <= 40; });
             }
@@ -550,7 +550,7 @@ namespace KeyPress
             string[] modes = new string[] { "none", "sendkeys", "openurl" };
             // This array runs parallel to modes and gives each mode's dropdown index: none 0,
             // sendkeys 4, openurl 2.
-            int[] modeIgi = new int[] { 0, 4, 2 };
+            int[] modeIndex = new int[] { 0, 4, 2 };
             for (int m = 0; m < sizes.GetLength(0); m++)
             {
                 int w = sizes[m, 0];
@@ -565,10 +565,10 @@ namespace KeyPress
                     for (int i = 0; i < 3; i++)
                     {
                         // Send-keys gets "a" so it produces a chip. The other modes get "x".
-                        ApplyGestureForTest(GestureAt(i), modeIgi[am], modeIgi[am] == 4 ? "a" : "x");
+                        ApplyGestureForTest(GestureAt(i), modeIndex[am], modeIndex[am] == 4 ? "a" : "x");
                     }
                     // Exercise the full chip height of a real key chord too.
-                    if (modeIgi[am] == 4)
+                    if (modeIndex[am] == 4)
                     {
                         for (int i = 0; i < 3; i++)
                         {

@@ -606,15 +606,15 @@ namespace KeyPress
                 Keys.A, Keys.F4, Keys.Home, Keys.Return, Keys.Escape, Keys.Escape };
             Keys[] mods = new Keys[] {
                 Keys.Control, Keys.Alt, Keys.Shift, Keys.None, Keys.Shift | Keys.Control, Keys.None };
-            for (int pad = 0; pad < 3; pad++)
+            for (int row = 0; row < 3; row++)
             {
-                Gesture g = GestureAt(pad);
-                KeycapButton key = GestureRecord(g);
-                FramedInput shot = GestureInput(g);
+                Gesture g = GestureAt(row);
+                KeycapButton recordBtn = GestureRecord(g);
+                FramedInput input = GestureInput(g);
                 for (int i = 0; i < combos.Length; i++)
                 {
                     string combo = combos[i];
-                    string p = "ui.interact.record." + UiGestureNames[pad] + "." + InteractId(combo) + ".";
+                    string p = "ui.interact.record." + UiGestureNames[row] + "." + InteractId(combo) + ".";
                     // fresh per combo: a seeded value (and a placeholder that already flipped to the
                     // recording prompt) would hide a lost clear.
                     NeutralizeGestureSave();
@@ -623,16 +623,16 @@ namespace KeyPress
                     OnRecordClicked(g);
                     // Captured between the Record click and the key press, since the key press
                     // ends recording.
-                    bool clearedOnRecord = shot.Text == "";
-                    bool placeholderRecording = shot.Placeholder == "Press your shortcut...";
-                    bool recordPressing = key != null && key.IsRecording && key.Text == "Press...";
+                    bool clearedOnRecord = input.Text == "";
+                    bool placeholderRecording = input.Placeholder == "Press your shortcut...";
+                    bool recordPressing = recordBtn != null && recordBtn.IsRecording && recordBtn.Text == "Press...";
                     // The modifier flags OR'd with the key code form the KeyData of one real key
                     // press. mods and keys are indexed in step with combos, e.g. Shift|Control
                     // with Escape for "ctrl+shift+esc".
                     OnFormKeyDown(this, new KeyEventArgs(mods[i] | keys[i]));
-                    bool placeholderRestored = shot.Placeholder == "e.g. win+a; wait 700; enter";
-                    string got = shot.Text;
-                    bool stopped = _recordingRow == -1 && key != null && !key.IsRecording && key.Text == "Record";
+                    bool placeholderRestored = input.Placeholder == "e.g. win+a; wait 700; enter";
+                    string got = input.Text;
+                    bool stopped = _recordingRow == -1 && recordBtn != null && !recordBtn.IsRecording && recordBtn.Text == "Record";
                     int ms = _swallowUntilTick - Environment.TickCount;
                     // The guard counts as armed only when its deadline is set and lies within the
                     // next 1300 ms.
@@ -655,10 +655,10 @@ namespace KeyPress
             }
 
             // a lone modifier is not a usable combo: nothing recorded, recording continues.
-            for (int pad = 0; pad < 3; pad++)
+            for (int row = 0; row < 3; row++)
             {
-                Gesture g = GestureAt(pad);
-                string p = "ui.interact.record." + UiGestureNames[pad] + ".bare-mod.";
+                Gesture g = GestureAt(row);
+                string p = "ui.interact.record." + UiGestureNames[row] + ".bare-mod.";
                 NeutralizeGestureSave();
                 _swallowUntilTick = 0;
                 ApplyGestureForTest(g, 4, "seed");
@@ -667,7 +667,7 @@ namespace KeyPress
                 // ControlKey is the Ctrl key's own code, not the Control modifier flag, so this is
                 // a press of Ctrl alone.
                 OnFormKeyDown(this, new KeyEventArgs(Keys.ControlKey));
-                bool still = _recordingRow == pad;
+                bool still = _recordingRow == row;
                 bool unchanged = GestureInput(g).Text == before;
                 C(p + "still-recording", () => still);
                 C(p + "value-unchanged", () => unchanged);
@@ -678,10 +678,10 @@ namespace KeyPress
             }
 
             // Escape records plain esc, stops recording and arms the swallow guard.
-            for (int pad = 0; pad < 3; pad++)
+            for (int row = 0; row < 3; row++)
             {
-                Gesture g = GestureAt(pad);
-                string p = "ui.interact.record." + UiGestureNames[pad] + ".escape.";
+                Gesture g = GestureAt(row);
+                string p = "ui.interact.record." + UiGestureNames[row] + ".escape.";
                 NeutralizeGestureSave();
                 _swallowUntilTick = 0;
                 ApplyGestureForTest(g, 4, "seed");

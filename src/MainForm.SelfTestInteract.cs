@@ -652,18 +652,18 @@ namespace KeyPress
             C("ui.interact.theme.geometry-dark", () => EqArr(geo, ThemeGeometry()));
             // Holds the background of the opposite theme to the starting one. It is the dark
             // colour only when the run started light.
-            System.Drawing.Color darkBg = Palette.WindowBg;
+            System.Drawing.Color flippedBg = Palette.WindowBg;
             SetDark(before);
             C("ui.interact.theme.restored", () => Palette.IsDark == before);
             C("ui.interact.theme.geometry-restored", () => EqArr(geo, ThemeGeometry()));
             // The two themes read different window backgrounds, and flipping again lands on
             // the same colours each time.
-            System.Drawing.Color lightBg = Palette.WindowBg;
-            C("ui.interact.theme.palette-differs", () => darkBg != lightBg);
+            System.Drawing.Color startBg = Palette.WindowBg;
+            C("ui.interact.theme.palette-differs", () => flippedBg != startBg);
             SetDark(!before);
-            C("ui.interact.theme.palette-flips", () => Palette.WindowBg == darkBg);
+            C("ui.interact.theme.palette-flips", () => Palette.WindowBg == flippedBg);
             SetDark(before);
-            C("ui.interact.theme.palette-restored-bg", () => Palette.WindowBg == lightBg);
+            C("ui.interact.theme.palette-restored-bg", () => Palette.WindowBg == startBg);
         }
 
         // Geometry snapshot of the cards and the scroll extent at a fixed client size.

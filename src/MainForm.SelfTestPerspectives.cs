@@ -574,7 +574,7 @@ namespace KeyPress
         // The Mapping Yes/No toggle must not clip its row label in either state.
         private void Persp22MappingToggleAlign()
         {
-            bool prevGeneral = _mappingSeg.SelectedIndex == 1;
+            bool wasOn = _mappingSeg.SelectedIndex == 1;
             // The flag is set around each SelectedIndex change and cleared in finally, so an
             // exception cannot leave it set. The entry state is put back in a separate guarded
             // block.
@@ -598,7 +598,7 @@ namespace KeyPress
             _loadingUi = true;
             try
             {
-                _mappingSeg.SelectedIndex = prevGeneral ? 1 : 0;
+                _mappingSeg.SelectedIndex = wasOn ? 1 : 0;
                 LayoutControls();
                 Pump();
             }
@@ -610,7 +610,7 @@ namespace KeyPress
         // The Start with Windows Yes/No toggle must not clip its row label in either state.
         private void Persp23StartWinToggleAlign()
         {
-            bool prevGeneral = _startWinSeg.SelectedIndex == 1;
+            bool wasOn = _startWinSeg.SelectedIndex == 1;
             _loadingUi = true;
             try
             {
@@ -631,7 +631,7 @@ namespace KeyPress
             _loadingUi = true;
             try
             {
-                _startWinSeg.SelectedIndex = prevGeneral ? 1 : 0;
+                _startWinSeg.SelectedIndex = wasOn ? 1 : 0;
                 LayoutControls();
                 Pump();
             }
