@@ -392,9 +392,9 @@ namespace KeyPress
                 C(head + "kbcard-min-height", delegate { return _kbCard.Height >= 150; });
                 C(head + "kbcard-covers-builder", delegate {
                     // 40 px is the same title band that target-in-title bounds _kbTarget by.
-                    return _kbCard.Height >= 40 + bs[selIndex].DesiredHeight; });
+                    return _kbCard.Height >= CardTitleHeight + bs[selIndex].DesiredHeight; });
                 C(head + "target-in-title", delegate {
-                    return _kbTarget.Top >= 0 && _kbTarget.Bottom <= 40; });
+                    return _kbTarget.Top >= 0 && _kbTarget.Bottom <= CardTitleHeight; });
             }
 
             // Geometry that depends on the chips.
@@ -413,7 +413,7 @@ namespace KeyPress
             C("ui.layout.kbcard-fits-builder", delegate {
                 // Example: a builder height of 100 needs a card at least 40 + 100 + 8 = 148 px
                 // high.
-                return _kbCard.Height >= 40 + _tapBuilder.DesiredHeight + 8; });
+                return _kbCard.Height >= CardTitleHeight + _tapBuilder.DesiredHeight + 8; });
             // Quiet defaults, fixed geometry restored.
             for (int i = 0; i < 3; i++)
             {

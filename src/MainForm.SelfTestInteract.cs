@@ -716,10 +716,10 @@ namespace KeyPress
 
             // Typed text up to 16384 chars and an app target up to 2048 chars are accepted;
             // one more is rejected.
-            C("ui.interact.config.maxtl-at-limit", () => TrySerializeAction(new ActionDef("typetext", new string('a', 16384))));
-            C("ui.interact.config.maxtl-over", () => !TrySerializeAction(new ActionDef("typetext", new string('a', 16385))));
-            C("ui.interact.config.target-at-limit", () => TrySerializeAction(new ActionDef("openapp", new string('a', 2048))));
-            C("ui.interact.config.target-over", () => !TrySerializeAction(new ActionDef("openapp", new string('a', 2049))));
+            C("ui.interact.config.maxtl-at-limit", () => TrySerializeAction(new ActionDef("typetext", new string('a', ActionRunner.MaxTextLength))));
+            C("ui.interact.config.maxtl-over", () => !TrySerializeAction(new ActionDef("typetext", new string('a', ActionRunner.MaxTextLength + 1))));
+            C("ui.interact.config.target-at-limit", () => TrySerializeAction(new ActionDef("openapp", new string('a', ActionRunner.MaxLaunchLength))));
+            C("ui.interact.config.target-over", () => !TrySerializeAction(new ActionDef("openapp", new string('a', ActionRunner.MaxLaunchLength + 1))));
         }
 
         // Serialize one remapped-key config, true if the store accepted the action.

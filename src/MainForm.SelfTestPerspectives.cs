@@ -484,7 +484,7 @@ namespace KeyPress
             Pump();
             // A collapsed card keeps only its 40 px title band. The card is expanded again
             // afterwards.
-            C("ui.persp.18-height-title-band", delegate { return _generalCard.Height == 40; });
+            C("ui.persp.18-height-title-band", delegate { return _generalCard.Height == CardTitleHeight; });
             C("ui.persp.18-detect-hidden", delegate { return !_detectRow.Visible; });
             C("ui.persp.18-keys-up", delegate { return _hKeys.Top < keysTopExpanded; });
             C("ui.persp.18-no-overlap",
@@ -510,7 +510,7 @@ namespace KeyPress
             C("ui.persp.19-expanded-inside", delegate { return _activityView.Bottom <= _activityCard.Height; });
             ToggleActivity();
             Pump();
-            C("ui.persp.19-collapsed-title", delegate { return _activityCard.Height == 40; });
+            C("ui.persp.19-collapsed-title", delegate { return _activityCard.Height == CardTitleHeight; });
             C("ui.persp.19-scroll-covers", delegate { return _sidebar.AutoScrollMinSize.Height >= _activityCard.Bottom; });
             ToggleActivity();
             Pump();
