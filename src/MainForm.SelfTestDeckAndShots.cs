@@ -21,9 +21,9 @@ namespace KeyPress
             if (_kbCard == null || _kbCard.Parent != _main) return false;
             if (_kbTarget == null || _kbTarget.Parent != _kbCard) return false;
             if (_kbCard.Height < 150) return false;
-            // the Current target block sits below the shortcut card (clear gap), not under its title.
+            // the keyboard card sits below the gesture card with a clear 24 px gap.
             if (ContentTop(_kbCard) != ContentTop(_gestCard) + _gestCard.Height + 24) return false;
-            // exactly one gesture detail is shown, and it is inside the Current target card.
+            // exactly one gesture detail is shown, and it is inside the keyboard card.
             if (VisibleBuilderCount() != 1) return false;
             SendKeysBuilder vb = VisibleGestureBuilder();
             if (vb == null || vb.Parent != _kbCard) return false;
