@@ -652,18 +652,18 @@ namespace KeyPress
             C("ui.interact.theme.geometry-dark", () => EqArr(geo, ThemeGeometry()));
             // Holds the background of the opposite theme to the starting one. It is the dark
             // colour only when the run started light.
-            System.Drawing.Color darkBg = Palette.WindowBg;
+            System.Drawing.Color flippedBg = Palette.WindowBg;
             SetDark(before);
             C("ui.interact.theme.restored", () => Palette.IsDark == before);
             C("ui.interact.theme.geometry-restored", () => EqArr(geo, ThemeGeometry()));
             // The two themes read different window backgrounds, and flipping again lands on
             // the same colours each time.
-            System.Drawing.Color lightBg = Palette.WindowBg;
-            C("ui.interact.theme.palette-differs", () => darkBg != lightBg);
+            System.Drawing.Color startBg = Palette.WindowBg;
+            C("ui.interact.theme.palette-differs", () => flippedBg != startBg);
             SetDark(!before);
-            C("ui.interact.theme.palette-flips", () => Palette.WindowBg == darkBg);
+            C("ui.interact.theme.palette-flips", () => Palette.WindowBg == flippedBg);
             SetDark(before);
-            C("ui.interact.theme.palette-restored-bg", () => Palette.WindowBg == lightBg);
+            C("ui.interact.theme.palette-restored-bg", () => Palette.WindowBg == startBg);
         }
 
         // Geometry snapshot of the cards and the scroll extent at a fixed client size.
@@ -716,10 +716,10 @@ namespace KeyPress
 
             // Typed text up to 16384 chars and an app target up to 2048 chars are accepted;
             // one more is rejected.
-            C("ui.interact.config.maxtl-at-limit", () => TrySerializeAction(new ActionDef("typetext", new string('a', 16384))));
-            C("ui.interact.config.maxtl-over", () => !TrySerializeAction(new ActionDef("typetext", new string('a', 16385))));
-            C("ui.interact.config.target-at-limit", () => TrySerializeAction(new ActionDef("openapp", new string('a', 2048))));
-            C("ui.interact.config.target-over", () => !TrySerializeAction(new ActionDef("openapp", new string('a', 2049))));
+            C("ui.interact.config.maxtl-at-limit", () => TrySerializeAction(new ActionDef("typetext", new string('a', ActionRunner.MaxTextLength))));
+            C("ui.interact.config.maxtl-over", () => !TrySerializeAction(new ActionDef("typetext", new string('a', ActionRunner.MaxTextLength + 1))));
+            C("ui.interact.config.target-at-limit", () => TrySerializeAction(new ActionDef("openapp", new string('a', ActionRunner.MaxLaunchLength))));
+            C("ui.interact.config.target-over", () => !TrySerializeAction(new ActionDef("openapp", new string('a', ActionRunner.MaxLaunchLength + 1))));
         }
 
         // Serialize one remapped-key config, true if the store accepted the action.

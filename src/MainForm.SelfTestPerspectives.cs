@@ -484,7 +484,7 @@ namespace KeyPress
             Pump();
             // A collapsed card keeps only its 40 px title band. The card is expanded again
             // afterwards.
-            C("ui.persp.18-height-title-band", delegate { return _generalCard.Height == 40; });
+            C("ui.persp.18-height-title-band", delegate { return _generalCard.Height == CardTitleHeight; });
             C("ui.persp.18-detect-hidden", delegate { return !_detectRow.Visible; });
             C("ui.persp.18-keys-up", delegate { return _hKeys.Top < keysTopExpanded; });
             C("ui.persp.18-no-overlap",
@@ -510,7 +510,7 @@ namespace KeyPress
             C("ui.persp.19-expanded-inside", delegate { return _activityView.Bottom <= _activityCard.Height; });
             ToggleActivity();
             Pump();
-            C("ui.persp.19-collapsed-title", delegate { return _activityCard.Height == 40; });
+            C("ui.persp.19-collapsed-title", delegate { return _activityCard.Height == CardTitleHeight; });
             C("ui.persp.19-scroll-covers", delegate { return _sidebar.AutoScrollMinSize.Height >= _activityCard.Bottom; });
             ToggleActivity();
             Pump();
@@ -574,7 +574,7 @@ namespace KeyPress
         // The Mapping Yes/No toggle must not clip its row label in either state.
         private void Persp22MappingToggleAlign()
         {
-            bool prevGeneral = _mappingSeg.SelectedIndex == 1;
+            bool wasOn = _mappingSeg.SelectedIndex == 1;
             // The flag is set around each SelectedIndex change and cleared in finally, so an
             // exception cannot leave it set. The entry state is put back in a separate guarded
             // block.
@@ -598,7 +598,7 @@ namespace KeyPress
             _loadingUi = true;
             try
             {
-                _mappingSeg.SelectedIndex = prevGeneral ? 1 : 0;
+                _mappingSeg.SelectedIndex = wasOn ? 1 : 0;
                 LayoutControls();
                 Pump();
             }
@@ -610,7 +610,7 @@ namespace KeyPress
         // The Start with Windows Yes/No toggle must not clip its row label in either state.
         private void Persp23StartWinToggleAlign()
         {
-            bool prevGeneral = _startWinSeg.SelectedIndex == 1;
+            bool wasOn = _startWinSeg.SelectedIndex == 1;
             _loadingUi = true;
             try
             {
@@ -631,7 +631,7 @@ namespace KeyPress
             _loadingUi = true;
             try
             {
-                _startWinSeg.SelectedIndex = prevGeneral ? 1 : 0;
+                _startWinSeg.SelectedIndex = wasOn ? 1 : 0;
                 LayoutControls();
                 Pump();
             }
