@@ -4,8 +4,8 @@ using System.Windows.Forms;
 
 namespace KeyPress {
 
-    // Drag-and-drop tokens and the keyboard template of the custom key bar designer, and the
-    // ordered-token model behind the free-form Custom String builder.
+    // Drag-and-drop tokens and the keyboard template of the builder's on-screen keyboard, and
+    // the ordered-token model behind the builder's chip rail.
 
     internal static class BuilderDrag
     {
@@ -195,7 +195,7 @@ namespace KeyPress {
             }
         }
 
-        // Pre-loaded "Added" zone content of a new key-bar button, as stable ids in this order.
+        // Pre-loaded "Added" zone content of a new keyboard deck, as stable ids in this order.
         public static readonly string[] DefaultAddedKeys = {
             "ctrl", "alt", "shift", "win", "enter", "tab", "esc",
             "space", "backspace", "delete", "up", "down", "left", "right" };
@@ -240,7 +240,7 @@ namespace KeyPress {
         public int Ms;             // wait chips
     }
 
-    // Ordered-token recorder behind the pointer form of the Custom String builder.
+    // Ordered-token recorder behind the pointer form of the send-keys builder.
     internal sealed class BuilderModel
     {
         public List<BuilderAtom> Raw;

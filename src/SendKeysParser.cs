@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace KeyPress
 {
-    // ---- Import-format parse result ---------------------------------------
+    // ---- Send-keys parse result -------------------------------------------
     //
     // Parse() never throws. It returns one of three states:
     //   Valid  - plausible: NON-EMPTY && every step parsed && nothing invalid
@@ -52,7 +52,7 @@ namespace KeyPress
         public int WaitMs;
     }
 
-    // Strict, no-throw parser for the Import field's AHK.Send-style sequences.
+    // Strict, no-throw parser for typed send-keys sequences.
     //
     // Grammar: parts separated by ';' or ',' (whitespace ignored). Each part is a combo
     // 'mod+mod+key' or a wait 'wait N' (N in 0..10000). A combo's LAST '+' term is
@@ -197,7 +197,7 @@ namespace KeyPress
             return step;
         }
 
-        /// <summary>Resolves any accepted key name (the KEYS set below + common aliases)
+        /// <summary>Resolves any accepted key name (the key names below + common aliases)
         /// to its Win32 virtual-key code, or returns false.</summary>
         public static bool TryResolve(string key, out ushort vk, out bool extended)
         {
