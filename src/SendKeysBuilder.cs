@@ -163,7 +163,7 @@ namespace KeyPress
             };
             _chips.ModelEdited += delegate { SyncFromChips(); };
             _chips.SetRequested += delegate { OnSetRequested(); };
-            _chips.SimulateRequested += delegate { OnDropSimulate(); };
+            _chips.SimulateRequested += delegate { OnSimulateRequested(); };
             _chips.ClearRequested += delegate
             {
                 if (_chips.Model != null) _chips.Model.Clear();
@@ -203,7 +203,7 @@ namespace KeyPress
         internal BuilderModel TestModel { get { return _chips == null ? null : _chips.Model; } }
         internal bool TestCaptureLog;
         internal void TestClearLog() { TestLog.Clear(); }
-        internal void TestSimulateRequested() { OnDropSimulate(); }
+        internal void TestSimulateRequested() { OnSimulateRequested(); }
         internal void TestSetClicked() { OnSetRequested(); }
         internal bool TestSetEnabled { get { return _chips != null && _chips.TestSetEnabled; } }
         /// <summary>The chips' Simulate button; with the keyboard alone (no chips shown) the value
@@ -293,9 +293,8 @@ namespace KeyPress
         public void SetGesture(string gesture)
         {
             // Any gesture other than "hold" or "double", null included, becomes "tap".
-            string g = gesture == "hold" ? "hold"
+            _gesture = gesture == "hold" ? "hold"
                      : (gesture == "double" ? "double" : "tap");
-            _gesture = g;
         }
 
         public void OnTypedTextChanged() { UpdateEnableStates(); }
@@ -454,7 +453,7 @@ namespace KeyPress
         private string _status = "idle";
         private ActionDef _lastAction;
 
-        private void OnDropSimulate()
+        private void OnSimulateRequested()
         {
             if (_busy) return;
             if (_chips != null && !_chips.SimActive)
@@ -504,7 +503,7 @@ namespace KeyPress
             bool setOk = _chips.Model.HasValidSteps();
             SendKeysParseResult parsed = SendKeysParser.Parse(_typedText);
             // Simulate is enabled if either source can run. The tooltip names the source in the
-            // same priority order OnDropSimulate uses.
+            // same priority order OnSimulateRequested uses.
             bool simOk = (parsed.Valid && !parsed.Empty) || setOk;
 
             if (_chips != null) _chips.SetSetEnabled(setOk);
@@ -538,10 +537,9 @@ namespace KeyPress
             if (c.Type == "wait")
             {
                 Log("wait " + c.Ms.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ms");
-                int ms = c.Ms;
                 // The chip highlight is cleared before moving on, so only the running chip is
                 // marked.
-                _deck.AnimateWait(ms, delegate { _chips.SetActiveChip(-1); SimChipStep(chips, i + 1); });
+                _deck.AnimateWait(c.Ms, delegate { _chips.SetActiveChip(-1); SimChipStep(chips, i + 1); });
                 return;
             }
 
@@ -569,8 +567,7 @@ namespace KeyPress
             if (st.Kind == SendKeysStepKind.Wait)
             {
                 Log("wait " + st.WaitMs.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ms");
-                int ms = st.WaitMs;
-                _deck.AnimateWait(ms, delegate { SimStep(steps, i + 1); });
+                _deck.AnimateWait(st.WaitMs, delegate { SimStep(steps, i + 1); });
                 return;
             }
 
@@ -783,10 +780,10 @@ namespace KeyPress
             _lastNotifiedHeight = h;
             // The handler is copied to a local so an unsubscribe between the null check and the
             // call cannot null it.
-            EventHandler h2 = LayoutChanged;
-            if (h2 == null) return;
+            EventHandler handler = LayoutChanged;
+            if (handler == null) return;
             _notifying = true;
-            try { h2(this, EventArgs.Empty); }
+            try { handler(this, EventArgs.Empty); }
             finally { _notifying = false; }
         }
 
