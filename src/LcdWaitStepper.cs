@@ -408,8 +408,7 @@ namespace KeyPress
 
             // LCD value (display text is ASCII, so no & escaping needed).
             string display = _editing ? _editBuffer : ("wait " + _value.ToString(CultureInfo.InvariantCulture) + " ms");
-            Rectangle tbDrawR = new Rectangle(valueR.X, valueR.Y, valueR.Width, valueR.Height);
-            TextRenderer.DrawText(g, display, _font, tbDrawR, Palette.LcdInk,
+            TextRenderer.DrawText(g, display, _font, valueR, Palette.LcdInk,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
 
             // Edit-mode cursor bar at the right edge of the text.
