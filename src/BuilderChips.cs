@@ -28,7 +28,7 @@ namespace KeyPress
         /// Widths MeasureChip uses for the × box and for each of the – and + boxes.
         /// </summary>
         private const int XW = 16;
-        private const int WB = 17;
+        private const int WaitBtnW = 17;
         private const int SlotH = 20;
 
         private const TextFormatFlags CenterFlags =
@@ -628,13 +628,13 @@ namespace KeyPress
 
             if (isWait)
             {
-                Color wColour = DrawUtil.WithAlpha(Palette.LcdInk, 0.7f);
-                Color pColour = DrawUtil.WithAlpha(Palette.LcdInk, 0.7f);
-                if (_hotKind == KindMinus && _hotChip == h.Index) wColour = DrawUtil.WithAlpha(Palette.LcdInk, 1f);
-                if (_hotKind == KindPlus && _hotChip == h.Index) pColour = DrawUtil.WithAlpha(Palette.LcdInk, 1f);
-                if (dragging) { wColour = DrawUtil.WithAlpha(wColour, 0.5f); pColour = DrawUtil.WithAlpha(pColour, 0.5f); }
-                TextRenderer.DrawText(g, "–", _wbtnFont, h.Minus, wColour, CenterFlags);
-                TextRenderer.DrawText(g, "+", _wbtnFont, h.Plus, pColour, CenterFlags);
+                Color minusColour = DrawUtil.WithAlpha(Palette.LcdInk, 0.7f);
+                Color plusColour = DrawUtil.WithAlpha(Palette.LcdInk, 0.7f);
+                if (_hotKind == KindMinus && _hotChip == h.Index) minusColour = DrawUtil.WithAlpha(Palette.LcdInk, 1f);
+                if (_hotKind == KindPlus && _hotChip == h.Index) plusColour = DrawUtil.WithAlpha(Palette.LcdInk, 1f);
+                if (dragging) { minusColour = DrawUtil.WithAlpha(minusColour, 0.5f); plusColour = DrawUtil.WithAlpha(plusColour, 0.5f); }
+                TextRenderer.DrawText(g, "–", _wbtnFont, h.Minus, minusColour, CenterFlags);
+                TextRenderer.DrawText(g, "+", _wbtnFont, h.Plus, plusColour, CenterFlags);
             }
             else if (isMods && !chip.Sealed)
             {
@@ -798,10 +798,10 @@ namespace KeyPress
                 int x = LeftPad;
                 h.Label = new Rectangle(x, 0, labelW, ChipH);
                 x += labelW + Gap;
-                h.Minus = new Rectangle(x, 0, WB, ChipH);
-                x += WB + 5;
-                h.Plus = new Rectangle(x, 0, WB, ChipH);
-                x += WB + 5;
+                h.Minus = new Rectangle(x, 0, WaitBtnW, ChipH);
+                x += WaitBtnW + 5;
+                h.Plus = new Rectangle(x, 0, WaitBtnW, ChipH);
+                x += WaitBtnW + 5;
                 h.X = new Rectangle(x, 0, XW, ChipH);
                 x += XW + RightPad;
                 contentRight = x;
