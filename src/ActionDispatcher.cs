@@ -226,7 +226,7 @@ namespace KeyPress
                 // Limits are checked on the clone the ticket keeps. Type is capped at 16
                 // characters, and Value at 2048 for openapp and openurl or 16384 otherwise. Any
                 // exception rejects with 0.
-                int limit = copy.Type == "openapp" || copy.Type == "openurl" ? 2048 : 16384;
+                int limit = copy.Type == "openapp" || copy.Type == "openurl" ? ActionRunner.MaxLaunchLength : ActionRunner.MaxTextLength;
                 if (copy.Type != null && copy.Type.Length > 16 ||
                     copy.Value != null && copy.Value.Length > limit) return 0;
                 now = _platform.ClockMs;

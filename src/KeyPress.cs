@@ -217,7 +217,7 @@ internal static class ActionRunner {
                 // flag.
                 if ((sent & 1U) != 0) {
                     Native.INPUT release = unitInputs[(int)sent - 1];
-                    release.data.ki.dwFlags |= 0x0002U;
+                    release.data.ki.dwFlags |= Native.KEYEVENTF_KEYUP;
                     ownedReleases = 1;
                     try {
                         uint releaseSent = platform.SendInputs(new Native.INPUT[] { release });
@@ -340,7 +340,7 @@ internal static class ActionRunner {
         int keyDown = modifierCount, keyUp = modifierCount + 1;
         for (int i = 0; i <= modifierCount && i < accepted; i++) {
             int pair = i == keyDown ? keyUp : (2 * modifierCount + 1 - i);
-            if (pair >= accepted) { Native.INPUT release = inputs[i]; release.data.ki.dwFlags |= 0x0002U; releases.Add(release); }
+            if (pair >= accepted) { Native.INPUT release = inputs[i]; release.data.ki.dwFlags |= Native.KEYEVENTF_KEYUP; releases.Add(release); }
         }
         return releases.ToArray();
     }
@@ -349,7 +349,7 @@ internal static class ActionRunner {
     /// 0x0001 marks an extended key.
     /// </summary>
     private static Native.INPUT KeyInput(ushort vk, bool extended, bool up) {
-        Native.INPUT input = Input(vk, 0, false, up); if (extended) input.data.ki.dwFlags |= 0x0001U; return input;
+        Native.INPUT input = Input(vk, 0, false, up); if (extended) input.data.ki.dwFlags |= Native.KEYEVENTF_EXTENDEDKEY; return input;
     }
 
     /// <summary>
@@ -404,7 +404,7 @@ internal static class ActionRunner {
         // characters. CRLF is consumed as one Enter.
         if (c == '\r' || c == '\n' || c == '\t') {
             if (c == '\r' && index < text.Length && text[index] == '\n') index++;
-            ushort vk = c == '\t' ? (ushort)0x09 : (ushort)0x0d;
+            ushort vk = c == '\t' ? (ushort)KeySender.VK_TAB : (ushort)KeySender.VK_RETURN;
             return new Native.INPUT[] { Input(vk, 0, false, false), Input(vk, 0, false, true) };
         }
         if (char.IsHighSurrogate(c)) {
@@ -422,7 +422,7 @@ internal static class ActionRunner {
         input.type = 1;
         input.data.ki.wVk = vk;
         input.data.ki.wScan = scan;
-        input.data.ki.dwFlags = (unicode ? 0x0004U : 0U) | (up ? 0x0002U : 0U);
+        input.data.ki.dwFlags = (unicode ? Native.KEYEVENTF_UNICODE : 0U) | (up ? Native.KEYEVENTF_KEYUP : 0U);
         return input;
     }
 }
