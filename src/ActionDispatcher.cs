@@ -346,7 +346,7 @@ namespace KeyPress
         {
             while (true)
             {
-                Func<bool> current = null;
+                Func<bool> canContinue = null;
                 Ticket ticket = null;
                 ActionDispatchResult notification = null;
                 lock (_gate)
@@ -364,8 +364,8 @@ namespace KeyPress
                     ActionResult result;
                     try
                     {
-                        current = delegate { return CanContinue(ticket); };
-                        result = ActionRunner.Execute(ticket.Action, new TicketPlatform(this, ticket), ticket.Target, current);
+                        canContinue = delegate { return CanContinue(ticket); };
+                        result = ActionRunner.Execute(ticket.Action, new TicketPlatform(this, ticket), ticket.Target, canContinue);
                     }
                     catch (Exception)
                     {

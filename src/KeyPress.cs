@@ -157,9 +157,9 @@ internal static class ActionRunner {
         if (type == "typetext") validation = ValidateText(value, out totalUnits);
         else if (type == "openurl") { value = NormalizeUrl(value); if (value == null) validation = "invalid-website"; }
         else if (type == "openapp") {
-            string kind;
-            if (ClassifyApplication(value, out kind) == ApplicationForm.Unsupported) validation = "unsupported-application";
-            else value = kind;
+            string normalized;
+            if (ClassifyApplication(value, out normalized) == ApplicationForm.Unsupported) validation = "unsupported-application";
+            else value = normalized;
         }
         if (validation != null) return new ActionResult(ActionOutcome.Failed, validation, 0, 0, 0, 0, 0, 0, false, false);
         if (platform == null) return new ActionResult(ActionOutcome.Failed, "platform-missing", totalUnits, 0, 0, 0, 0, 0, false, false);
@@ -175,7 +175,7 @@ internal static class ActionRunner {
         int completed = 0;
         int processedUnits = 0;
         int acceptedInputs = 0;
-        int textUnit = 0;
+        int textIndex = 0;
         while (true) {
             string stop;
             // The guard runs before every text unit and once before a launch. A launch never
@@ -192,7 +192,7 @@ internal static class ActionRunner {
                     return new ActionResult(ActionOutcome.Cancelled, cancelled.Reason, 0, 0, 0, 0, 0, 0, false, false);
                 } catch (Exception) { return new ActionResult(ActionOutcome.Failed, "launch-result-unknown", 0, 0, 0, 0, 0, 0, false, true); }
             }
-            Native.INPUT[] unitInputs = TextUnit(value, ref textUnit);
+            Native.INPUT[] unitInputs = TextUnit(value, ref textIndex);
             // This counts INPUT records, not text units. It is rolled back below when the
             // submission is cancelled before anything is sent.
             processedUnits += unitInputs.Length;
@@ -229,7 +229,7 @@ internal static class ActionRunner {
                 return new ActionResult(acceptedInputs == 0 ? ActionOutcome.Failed : ActionOutcome.Partial, reason, totalUnits, completed, processedUnits, acceptedInputs, ownedReleases, releasedInputs, false, releaseUnknown);
             }
             completed++;
-            if (textUnit >= value.Length) return new ActionResult(ActionOutcome.Completed, "input-accepted", totalUnits, completed, processedUnits, acceptedInputs, 0, 0, false, false);
+            if (textIndex >= value.Length) return new ActionResult(ActionOutcome.Completed, "input-accepted", totalUnits, completed, processedUnits, acceptedInputs, 0, 0, false, false);
         }
     }
 

@@ -30,7 +30,7 @@ internal static class RawPacketDecoder {
             return false;
         issue = "raw-size-invalid";
         if (!IsValidSize((uint)count, pointerSize)) return false;
-        int message = 8 + pointerSize * 2;
+        int keyboard = 8 + pointerSize * 2;
         issue = "raw-header-invalid";
         if (Read32(bytes, 0) != 1 || Read32(bytes, 4) != (uint)count) return false;
         ulong device = ReadPointer(bytes, 8, pointerSize);
@@ -42,16 +42,16 @@ internal static class RawPacketDecoder {
             || (IntPtr.Size == 4 && device > 0xFFFFFFFFUL)) return false;
         issue = "raw-context-invalid";
         if (context > 1) return false;
-        int mark = Read16(bytes, message + 0);
-        int rawFlags = Read16(bytes, message + 2);
+        int scan = Read16(bytes, keyboard + 0);
+        int rawFlags = Read16(bytes, keyboard + 2);
         issue = "raw-flags-invalid";
         // Only the low three flag bits may be set, values 2 and 4 never together, and the
         // following word must be zero.
-        if ((rawFlags & ~7) != 0 || (rawFlags & 6) == 6 || Read16(bytes, message + 4) != 0)
+        if ((rawFlags & ~7) != 0 || (rawFlags & 6) == 6 || Read16(bytes, keyboard + 4) != 0)
             return false;
-        int vk = Read16(bytes, message + 6);
+        int vk = Read16(bytes, keyboard + 6);
         bool ext = (rawFlags & 2) != 0;
-        uint windowsMessage = Read32(bytes, message + 8);
+        uint windowsMessage = Read32(bytes, keyboard + 8);
         bool down = (rawFlags & 1) == 0;
         issue = "raw-message-invalid";
         if (down ? (windowsMessage != 0x0100u && windowsMessage != 0x0104u)
@@ -60,23 +60,23 @@ internal static class RawPacketDecoder {
         // invalid, not ignored.
         if ((rawFlags & 4) != 0) {
             issue = "raw-e1-invalid";
-            if (mark != 69 || vk != 19) return false;
+            if (scan != 69 || vk != 19) return false;
             issue = "raw-ignore-e1";
             return false;
         }
         if (device == 0) { issue = "raw-ignore-unidentified"; return false; }
-        if (mark == 0 && vk >= 0xA6 && vk <= 0xB7) {
+        if (scan == 0 && vk >= 0xA6 && vk <= 0xB7) {
             issue = "raw-ignore-no-scan";
             return false;
         }
         issue = "raw-scan-invalid";
-        if (mark < 1 || mark > 127) return false;
+        if (scan < 1 || scan > 127) return false;
         issue = "raw-vk-unsupported";
-        if (!KeyMetadata.IsValid(mark, ext, vk)) return false;
+        if (!KeyMetadata.IsValid(scan, ext, vk)) return false;
         // On 32-bit, the value goes through uint to int so handles above 0x7FFFFFFF keep their bit
         // pattern.
         value.Device = IntPtr.Size == 4 ? new IntPtr((int)(uint)device) : new IntPtr((long)device);
-        value.Scan = mark;
+        value.Scan = scan;
         value.Vk = vk;
         value.Ext = ext;
         value.Down = down;
