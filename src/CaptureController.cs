@@ -2,7 +2,7 @@ using System;
 
 namespace KeyPress
 {
-    // One Rebind arming session: exact device/generation identity, the active capture
+    // One armed capture session: exact device/generation identity, the active capture
     // phase and the monotonic input watermark.
     internal sealed class CaptureController
     {

@@ -173,8 +173,7 @@ internal static class Json {
         if (json == null) throw new JsonException("json-null-input");
         // Checked before any parsing work starts.
         if (json.Length > MaxInputLength) throw new JsonException("json-input-limit");
-        Parser p = new Parser(json);
-        return p.Parse();
+        return new Parser(json).Parse();
     }
 
     /// <summary>

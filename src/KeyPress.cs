@@ -513,8 +513,7 @@ internal class ActivityView : Control {
     }
 
     public void AddLog(string message) {
-        string ts = DateTime.Now.ToString("HH:mm:ss");
-        _times.Insert(0, ts); _messages.Insert(0, message);
+        _times.Insert(0, DateTime.Now.ToString("HH:mm:ss")); _messages.Insert(0, message);
         while (_times.Count > 7) { _times.RemoveAt(_times.Count - 1); _messages.RemoveAt(_messages.Count - 1); }
         Invalidate();
     }
