@@ -226,7 +226,7 @@ namespace KeyPress
                 // Limits are checked on the clone the ticket keeps. Type is capped at 16
                 // characters, and Value at 2048 for openapp and openurl or 16384 otherwise. Any
                 // exception rejects with 0.
-                int limit = copy.Type == "openapp" || copy.Type == "openurl" ? 2048 : 16384;
+                int limit = copy.Type == "openapp" || copy.Type == "openurl" ? ActionRunner.MaxLaunchLength : ActionRunner.MaxTextLength;
                 if (copy.Type != null && copy.Type.Length > 16 ||
                     copy.Value != null && copy.Value.Length > limit) return 0;
                 now = _platform.ClockMs;
@@ -346,7 +346,7 @@ namespace KeyPress
         {
             while (true)
             {
-                Func<bool> current = null;
+                Func<bool> canContinue = null;
                 Ticket ticket = null;
                 ActionDispatchResult notification = null;
                 lock (_gate)
@@ -364,8 +364,8 @@ namespace KeyPress
                     ActionResult result;
                     try
                     {
-                        current = delegate { return CanContinue(ticket); };
-                        result = ActionRunner.Execute(ticket.Action, new TicketPlatform(this, ticket), ticket.Target, current);
+                        canContinue = delegate { return CanContinue(ticket); };
+                        result = ActionRunner.Execute(ticket.Action, new TicketPlatform(this, ticket), ticket.Target, canContinue);
                     }
                     catch (Exception)
                     {

@@ -157,9 +157,9 @@ internal static class ActionRunner {
         if (type == "typetext") validation = ValidateText(value, out totalUnits);
         else if (type == "openurl") { value = NormalizeUrl(value); if (value == null) validation = "invalid-website"; }
         else if (type == "openapp") {
-            string kind;
-            if (ClassifyApplication(value, out kind) == ApplicationForm.Unsupported) validation = "unsupported-application";
-            else value = kind;
+            string normalized;
+            if (ClassifyApplication(value, out normalized) == ApplicationForm.Unsupported) validation = "unsupported-application";
+            else value = normalized;
         }
         if (validation != null) return new ActionResult(ActionOutcome.Failed, validation, 0, 0, 0, 0, 0, 0, false, false);
         if (platform == null) return new ActionResult(ActionOutcome.Failed, "platform-missing", totalUnits, 0, 0, 0, 0, 0, false, false);
@@ -175,7 +175,7 @@ internal static class ActionRunner {
         int completed = 0;
         int processedUnits = 0;
         int acceptedInputs = 0;
-        int textUnit = 0;
+        int textIndex = 0;
         while (true) {
             string stop;
             // The guard runs before every text unit and once before a launch. A launch never
@@ -192,7 +192,7 @@ internal static class ActionRunner {
                     return new ActionResult(ActionOutcome.Cancelled, cancelled.Reason, 0, 0, 0, 0, 0, 0, false, false);
                 } catch (Exception) { return new ActionResult(ActionOutcome.Failed, "launch-result-unknown", 0, 0, 0, 0, 0, 0, false, true); }
             }
-            Native.INPUT[] unitInputs = TextUnit(value, ref textUnit);
+            Native.INPUT[] unitInputs = TextUnit(value, ref textIndex);
             // This counts INPUT records, not text units. It is rolled back below when the
             // submission is cancelled before anything is sent.
             processedUnits += unitInputs.Length;
@@ -217,7 +217,7 @@ internal static class ActionRunner {
                 // flag.
                 if ((sent & 1U) != 0) {
                     Native.INPUT release = unitInputs[(int)sent - 1];
-                    release.data.ki.dwFlags |= 0x0002U;
+                    release.data.ki.dwFlags |= Native.KEYEVENTF_KEYUP;
                     ownedReleases = 1;
                     try {
                         uint releaseSent = platform.SendInputs(new Native.INPUT[] { release });
@@ -229,7 +229,7 @@ internal static class ActionRunner {
                 return new ActionResult(acceptedInputs == 0 ? ActionOutcome.Failed : ActionOutcome.Partial, reason, totalUnits, completed, processedUnits, acceptedInputs, ownedReleases, releasedInputs, false, releaseUnknown);
             }
             completed++;
-            if (textUnit >= value.Length) return new ActionResult(ActionOutcome.Completed, "input-accepted", totalUnits, completed, processedUnits, acceptedInputs, 0, 0, false, false);
+            if (textIndex >= value.Length) return new ActionResult(ActionOutcome.Completed, "input-accepted", totalUnits, completed, processedUnits, acceptedInputs, 0, 0, false, false);
         }
     }
 
@@ -340,7 +340,7 @@ internal static class ActionRunner {
         int keyDown = modifierCount, keyUp = modifierCount + 1;
         for (int i = 0; i <= modifierCount && i < accepted; i++) {
             int pair = i == keyDown ? keyUp : (2 * modifierCount + 1 - i);
-            if (pair >= accepted) { Native.INPUT release = inputs[i]; release.data.ki.dwFlags |= 0x0002U; releases.Add(release); }
+            if (pair >= accepted) { Native.INPUT release = inputs[i]; release.data.ki.dwFlags |= Native.KEYEVENTF_KEYUP; releases.Add(release); }
         }
         return releases.ToArray();
     }
@@ -349,7 +349,7 @@ internal static class ActionRunner {
     /// 0x0001 marks an extended key.
     /// </summary>
     private static Native.INPUT KeyInput(ushort vk, bool extended, bool up) {
-        Native.INPUT input = Input(vk, 0, false, up); if (extended) input.data.ki.dwFlags |= 0x0001U; return input;
+        Native.INPUT input = Input(vk, 0, false, up); if (extended) input.data.ki.dwFlags |= Native.KEYEVENTF_EXTENDEDKEY; return input;
     }
 
     /// <summary>
@@ -404,7 +404,7 @@ internal static class ActionRunner {
         // characters. CRLF is consumed as one Enter.
         if (c == '\r' || c == '\n' || c == '\t') {
             if (c == '\r' && index < text.Length && text[index] == '\n') index++;
-            ushort vk = c == '\t' ? (ushort)0x09 : (ushort)0x0d;
+            ushort vk = c == '\t' ? (ushort)KeySender.VK_TAB : (ushort)KeySender.VK_RETURN;
             return new Native.INPUT[] { Input(vk, 0, false, false), Input(vk, 0, false, true) };
         }
         if (char.IsHighSurrogate(c)) {
@@ -422,7 +422,7 @@ internal static class ActionRunner {
         input.type = 1;
         input.data.ki.wVk = vk;
         input.data.ki.wScan = scan;
-        input.data.ki.dwFlags = (unicode ? 0x0004U : 0U) | (up ? 0x0002U : 0U);
+        input.data.ki.dwFlags = (unicode ? Native.KEYEVENTF_UNICODE : 0U) | (up ? Native.KEYEVENTF_KEYUP : 0U);
         return input;
     }
 }
@@ -513,8 +513,7 @@ internal class ActivityView : Control {
     }
 
     public void AddLog(string message) {
-        string ts = DateTime.Now.ToString("HH:mm:ss");
-        _times.Insert(0, ts); _messages.Insert(0, message);
+        _times.Insert(0, DateTime.Now.ToString("HH:mm:ss")); _messages.Insert(0, message);
         while (_times.Count > 7) { _times.RemoveAt(_times.Count - 1); _messages.RemoveAt(_messages.Count - 1); }
         Invalidate();
     }
