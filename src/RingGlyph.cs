@@ -339,10 +339,10 @@ namespace KeyPress
             float progress = _animating ? KeycapLogo.Clamp01(_animProgress) : 1f;
 
             // ---- Phase offsets / fills ----
-            float quoteLift = 2.4f * KeycapLogo.Trapezoid(progress, 0.04f, 0.08f, 0.72f, 0.8f);
+            float capLift = 2.4f * KeycapLogo.Trapezoid(progress, 0.04f, 0.08f, 0.72f, 0.8f);
             // From 0 to 0.72 of the cycle the ring fills to full; from 0.72 to 1 it eases back
             // from full to the rest fraction, landing exactly on it at 1.
-            float handFade = KeycapLogo.EaseOut(progress / 0.72f);
+            float barGrow = KeycapLogo.EaseOut(progress / 0.72f);
             float arcFill;
             if (progress < 0.72f)
                 arcFill = KeycapLogo.EaseOut(progress / 0.72f);
@@ -350,13 +350,13 @@ namespace KeyPress
                 arcFill = 1f + (rest - 1f) * KeycapLogo.EaseOut((progress - 0.72f) / 0.28f);
             if (!_animating)
             {
-                quoteLift = 0f;
-                handFade = 1f;
+                capLift = 0f;
+                barGrow = 1f;
                 arcFill = rest;
             }
 
             // ---- Colors from the theme ----
-            Color quoteBorder = RingColor;    // arrow + hold bar + ring
+            Color ringColor = RingColor;    // arrow + hold bar + ring
             Color inkColor = Palette.Ink;     // cap border + base stroke
             Color capFill = Palette.Key;      // cap fill
 
@@ -364,7 +364,7 @@ namespace KeyPress
             GraphicsState capState = g.Save();
             // The lift covers only the keycap and arrow; capState is restored before the guides,
             // bar and ring, so they stay put.
-            g.TranslateTransform(0f, quoteLift);   // whole arrangement lifts together
+            g.TranslateTransform(0f, capLift);   // keycap and arrow lift together
 
             using (GraphicsPath capPath = KeycapLogo.RoundRect(8f, 8f, 22f, 22f, 4f))
             using (SolidBrush fillBrush = new SolidBrush(capFill))
@@ -375,20 +375,20 @@ namespace KeyPress
             }
 
             // thick base edge of the cap
-            using (Pen vertPen = new Pen(inkColor, 2.6f))
+            using (Pen basePen = new Pen(inkColor, 2.6f))
             {
-                vertPen.StartCap = LineCap.Round;
-                vertPen.EndCap = LineCap.Round;
-                g.DrawLine(vertPen, 10f, 28.6f, 28f, 28.6f);
+                basePen.StartCap = LineCap.Round;
+                basePen.EndCap = LineCap.Round;
+                g.DrawLine(basePen, 10f, 28.6f, 28f, 28.6f);
             }
-            using (Pen quotePen = new Pen(quoteBorder, 2f))
+            using (Pen arrowPen = new Pen(ringColor, 2f))
             {
-                quotePen.StartCap = LineCap.Round;
-                quotePen.EndCap = LineCap.Round;
-                quotePen.LineJoin = LineJoin.Round;
-                g.DrawLine(quotePen, 19f, 13f, 19f, 21f);
-                g.DrawLine(quotePen, 15.2f, 17.6f, 19f, 21.4f);
-                g.DrawLine(quotePen, 19f, 21.4f, 22.8f, 17.6f);
+                arrowPen.StartCap = LineCap.Round;
+                arrowPen.EndCap = LineCap.Round;
+                arrowPen.LineJoin = LineJoin.Round;
+                g.DrawLine(arrowPen, 19f, 13f, 19f, 21f);
+                g.DrawLine(arrowPen, 15.2f, 17.6f, 19f, 21.4f);
+                g.DrawLine(arrowPen, 19f, 21.4f, 22.8f, 17.6f);
             }
 
             g.Restore(capState);
@@ -398,15 +398,15 @@ namespace KeyPress
             KeycapLogo.DashedGuide(g, 47f, 32f, 52f);
 
             // ---- 3. Hold bar grows underneath ----
-            using (Pen holdPen = new Pen(quoteBorder, 2.4f))
+            using (Pen holdPen = new Pen(ringColor, 2.4f))
             {
                 holdPen.StartCap = LineCap.Round;
                 holdPen.EndCap = LineCap.Round;
-                KeycapLogo.GrowLine(g, holdPen, 24f, 42f, 46f, handFade);
+                KeycapLogo.GrowLine(g, holdPen, 24f, 42f, 46f, barGrow);
             }
 
             // ---- 4. Direction triangles -- filled
-            using (SolidBrush holdBrush = new SolidBrush(quoteBorder))
+            using (SolidBrush holdBrush = new SolidBrush(ringColor))
             {
                 KeycapLogo.Triangle(g, holdBrush, 19f, 46f, 26f, 42f, 50f);
                 KeycapLogo.Triangle(g, holdBrush, 47f, 46f, 40f, 42f, 50f);
@@ -427,7 +427,7 @@ namespace KeyPress
             // Near-zero fractions draw nothing, so no round-capped dot appears at 12 o'clock.
             if (arcFrac > 0.001f)
             {
-                using (Pen markerPen = new Pen(quoteBorder, 3f))
+                using (Pen markerPen = new Pen(ringColor, 3f))
                 {
                     markerPen.StartCap = LineCap.Round;
                     markerPen.EndCap = LineCap.Round;
