@@ -487,7 +487,7 @@ namespace KeyPress
             // Starting from the current position means reversing mid-slide continues smoothly from
             // where the pill is.
             _selFrom = _selPos;
-            _selTo = (float)target;
+            _selTo = target;
             // The timer is created on first use and reused afterwards.
             if (_selTimer == null)
             {
