@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Runtime.Versioning;
-using System.Security.Principal;
 using System.Windows.Forms;
 
 namespace KeyPress {

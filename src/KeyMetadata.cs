@@ -1,4 +1,3 @@
-using System.Runtime.Versioning;
 
 namespace KeyPress {
 internal static class KeyMetadata {

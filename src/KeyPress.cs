@@ -7,8 +7,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using System.Collections.Concurrent;
-using WinForms = System.Windows.Forms;
 
 namespace KeyPress {
 /// <summary>

@@ -4,8 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using System.Media;
-using Microsoft.Win32;
 
 namespace KeyPress
 {

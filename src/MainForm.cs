@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using FormsKey = System.Windows.Forms.Keys;
-using TextFormatFlags = System.Windows.Forms.TextFormatFlags;
-using ToolStripControlHost = System.Windows.Forms.ToolStripControlHost;
-using ToolStripItemAlignment = System.Windows.Forms.ToolStripItemAlignment;
 
 namespace KeyPress {
     internal partial class MainForm : Form {
