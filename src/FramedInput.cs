@@ -130,7 +130,7 @@ namespace KeyPress
 
         /// <summary>
         /// The keycap stays Enabled and clickable either way; a false value only draws it
-        /// inactive, and the click handler reads TestSimActive to decide what to do.
+        /// inactive, and the click handler reads SimEnabled to decide what to do.
         /// </summary>
         public void SetSimEnabled(bool enabled, string tooltip)
         {

@@ -727,11 +727,11 @@ namespace KeyPress {
             KeycapButton tapSim = new KeycapButton { IsSmall = true, Width = 74, Text = "Simulate" };
             tapSim.Click += (s, e) => {
                 // SelectGesture runs first, so the selected gesture is this row's one whatever
-                // happens next. If TestSimActive is false, nothing is sent and only a toast and a
+                // happens next. If SimEnabled is false, nothing is sent and only a toast and a
                 // log line appear. A null input falls through to the builder.
                 SelectGesture(Gesture.Tap);
                 FramedInput input = GestureInput(Gesture.Tap);
-                if (input != null && !input.TestSimActive) {
+                if (input != null && !input.SimEnabled) {
                     if (_toast != null) _toast.Show("Nothing to simulate yet — type a value or record a sequence first.", 1800);
                     LogLine("Simulate skipped: nothing to simulate");
                 } else if (_tapBuilder != null) {
@@ -743,7 +743,7 @@ namespace KeyPress {
             holdSim.Click += (s, e) => {
                 SelectGesture(Gesture.Hold);
                 FramedInput input = GestureInput(Gesture.Hold);
-                if (input != null && !input.TestSimActive) {
+                if (input != null && !input.SimEnabled) {
                     if (_toast != null) _toast.Show("Nothing to simulate yet — type a value or record a sequence first.", 1800);
                     LogLine("Simulate skipped: nothing to simulate");
                 } else if (_holdBuilder != null) {
@@ -755,7 +755,7 @@ namespace KeyPress {
             dblSim.Click += (s, e) => {
                 SelectGesture(Gesture.DoubleTap);
                 FramedInput input = GestureInput(Gesture.DoubleTap);
-                if (input != null && !input.TestSimActive) {
+                if (input != null && !input.SimEnabled) {
                     if (_toast != null) _toast.Show("Nothing to simulate yet — type a value or record a sequence first.", 1800);
                     LogLine("Simulate skipped: nothing to simulate");
                 } else if (_dblBuilder != null) {
